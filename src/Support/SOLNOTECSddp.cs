@@ -160,7 +160,7 @@ namespace SOLNOTEC.Support {
 
         public string Driver
         {
-            get { return Header("-driver"); }
+            get { return Header("Device-Driver"); }
         }
 
         public string Host
