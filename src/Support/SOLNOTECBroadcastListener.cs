@@ -144,7 +144,7 @@ namespace SOLNOTEC.Support
                     mListener = null;
                 }
 
-                // closing the client wakes the blocked Receive() with an exception
+                // closing the client wakes the blocked Receive() with an exception or an empty datagram
                 try { pListener?.Close(); }
                 catch { }
 
@@ -181,6 +181,8 @@ namespace SOLNOTEC.Support
                     try
                     {
                         bytes = pListener.Receive(ref pEndpoint);
+                        if (!mRunning)
+                            break;
                     }
                     catch (ObjectDisposedException)
                     {

@@ -73,7 +73,9 @@ namespace SOLNOTEC.Support
         while (true)
         {
           IPEndPoint from = new IPEndPoint(IPAddress.Any, 0);
-          string text = Encoding.UTF8.GetString(client.Receive(ref from));
+          byte[] bytes = client.Receive(ref from);
+          if (udp != client) break; // closed by Dispose
+          string text = Encoding.UTF8.GetString(bytes);
           if (traceRx) onConsole?.Invoke($"UDP.Rx {from}: {text}");
           try { onDataString?.Invoke(from, text); }
           catch (Exception e) { onException?.Invoke("UDP.onDataString", e); }
@@ -81,8 +83,7 @@ namespace SOLNOTEC.Support
       }
       catch (Exception e)
       {
-        // closing the socket in Dispose ends the blocked Receive
-        if (udp != null) onException?.Invoke("UDP.Receive", e);
+        if (udp == client) onException?.Invoke("UDP.Receive", e);
       }
     }
 
