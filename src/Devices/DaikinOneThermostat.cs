@@ -226,7 +226,7 @@ namespace SOLNOTEC.Devices
 			}
 		}
 
-		internal int hostState
+		internal int missedCount
 		{
 			get
 			{
@@ -280,6 +280,28 @@ namespace SOLNOTEC.Devices
 			{
 				solnotecHttp.onConsole = console;
 			}
+		}
+
+		/// <summary>
+		/// True when the api address is on the given host (any port).
+		/// </summary>
+		internal bool MatchesAddress(string host)
+		{
+			return Uri.TryCreate(Url, UriKind.Absolute, out Uri uri) && string.Equals(uri.Host, host, StringComparison.OrdinalIgnoreCase);
+		}
+
+		/// <summary>
+		/// True when the api address is the given one, with or without the trailing '/'.
+		/// </summary>
+		internal bool MatchesURL(string address)
+		{
+			return SOLNOTECDaikinOne.SameEndpoint(Url, address);
+		}
+
+		public override void Dispose()
+		{
+			Unbind();
+			base.Dispose();
 		}
 
 		internal void Unbind()
@@ -461,7 +483,7 @@ namespace SOLNOTEC.Devices
 		private void Command(string body)
 		{
 			Post(@"deviceRecord", body);
-			driver.ehv(this);
+			driver.onThermostatUpdate(this);
 		}
 
 		/// <summary>
@@ -789,7 +811,7 @@ namespace SOLNOTEC.Devices
 		public override void sync()
 		{
 			onConsole?.Invoke($@"{Name} Sync");
-			driver.ehv(this);
+			driver.onThermostatUpdate(this);
 		}
 
 		#endregion

@@ -122,7 +122,7 @@ namespace SOLNOTEC.Devices
 
             foreach (var Thermostat in Thermostats)
             {
-                Thermostat.setConsole(console);
+                Thermostat.SetConsole(console);
             }
         }
 
@@ -286,7 +286,7 @@ namespace SOLNOTEC.Devices
 
 
                         var urls = manualAddress.Contains(":") ? new[] { $"http://{manualAddress}" } : cPorts.Select(port => $"http://{manualAddress}:{port}").ToArray();
-                        if (!urls.Any(url => GetOrCreateThermostat(string.Empty, url) != null))
+                        if (!urls.Any(url => GetOrCreateThermostat(manualAddress, url) != null))
                             onConsole?.Invoke($"{nameof(Discover)}: Manual thermostat IP '{manualAddress}' is not reachable on port 8081 or 80");
                     }
                 }
@@ -334,7 +334,7 @@ namespace SOLNOTEC.Devices
 
                 var conflictingManualAddress = serialNumber == string.Empty && !key.Contains(":") && GetAddress(thermostat.Url) == address;
                 if (!SameEndpoint(thermostat.Url, url) && !conflictingManualAddress)
-                    thermostat.UpdateURL(url);
+                    thermostat.Bind(url);
                 if (serialNumber != string.Empty && string.IsNullOrEmpty(thermostat.MAC))
                     thermostat.MAC = serialNumber;
                 return thermostat;
@@ -344,11 +344,11 @@ namespace SOLNOTEC.Devices
 
 
             thermostat = new DaikinOneThermostat(this, key, url) { onConsole = onConsole, onException = onException };
-            thermostat.setConsole(onConsole);
+            thermostat.SetConsole(onConsole);
 
 
 
-            if (!thermostat.GetData())
+            if (!thermostat.Poll())
             {
                 thermostat.Dispose();
                 return null;
@@ -375,7 +375,7 @@ namespace SOLNOTEC.Devices
             return thermostat;
         }
 
-        private static bool SameEndpoint(string leftUrl, string rightUrl)
+        internal static bool SameEndpoint(string leftUrl, string rightUrl)
         {
             return string.Equals((leftUrl ?? string.Empty).TrimEnd('/'), (rightUrl ?? string.Empty).TrimEnd('/'), StringComparison.OrdinalIgnoreCase);
         }
@@ -470,7 +470,7 @@ namespace SOLNOTEC.Devices
             onConsole?.Invoke($"{nameof(CheckStatus)}: {thermostat.ID}");
 
             var _old = thermostat.ToString();
-            var result = thermostat.GetData();
+            var result = thermostat.Poll();
             if (result)
             {
                 thermostat.missedCount = 0;
