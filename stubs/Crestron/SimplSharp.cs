@@ -15,6 +15,17 @@ namespace Crestron.SimplSharp
         {
             output?.Invoke(message);
         }
+
+        /// <summary>The control system's answer to SW4 (e.g. "sw4_version=v4.09.0014.13873"); set by a host.</summary>
+        public static string firmware = string.Empty;
+
+        /// <summary>Runs a control-system command: SW4 answers <see cref="firmware"/>; others are unknown.</summary>
+        public static bool SendControlSystemCommand(string command, ref string response)
+        {
+            bool known = string.Equals(command, "SW4", StringComparison.OrdinalIgnoreCase);
+            response = known ? firmware : string.Empty;
+            return known;
+        }
     }
 }
 
