@@ -46,6 +46,8 @@ namespace SOLNOTEC.Support
             int lines = (data.Length + 20 - 1) / 20;
             StringBuilder builder = new StringBuilder(lead.Length + (data.Length * 3) + (lines * 2));
             builder.Append(lead);
+            if (lead.Length > 0)
+                builder.Append(' ');
 
             for (int i = 0; i < data.Length; ++i)
             {
