@@ -6,6 +6,7 @@ using Crestron.DeviceDrivers.SDK;
 using Crestron.DeviceDrivers.SDK.EntityModel;
 using Crestron.SimplSharp;
 using SOLNOTEC.BaseClass;
+using SOLNOTEC.License;
 using SOLNOTEC.SDK.Configuration;
 using SOLNOTEC.SDK.Definitions;
 
@@ -20,6 +21,9 @@ namespace SOLNOTEC.SDK.Platform
         public const string C_Y = "\u001b[33m";
         public const string C_X = "\u001b[0m";
 
+        /// <summary>Debug on from driver start, without a flag file.</summary>
+        public static bool debugAtStart;
+
         public Action<string> onConsole;
 
         protected readonly CPLLCSDKForm fe = new CPLLCSDKForm();
@@ -30,6 +34,7 @@ namespace SOLNOTEC.SDK.Platform
         protected readonly string _text;
         protected CPLLCIO cio;
         protected bool _is_hybrid;
+        protected readonly SOLNOTECDebugSwitch debugSwitch;
 
         private readonly Dictionary<string, CPLLCSDKPlatformExtension> paired = new Dictionary<string, CPLLCSDKPlatformExtension>();
 
@@ -41,6 +46,9 @@ namespace SOLNOTEC.SDK.Platform
             _config = config;
             _name = name;
             _text = text;
+            _is_hybrid = debugAtStart;
+            debugSwitch = new SOLNOTECDebugSwitch(GetType().Assembly, name, debugAtStart) { onException = onException, onChanged = on => handleDebug() };
+            debugSwitch.Start();
         }
 
         /// <summary>The console while debugging, else null.</summary>
@@ -120,6 +128,7 @@ namespace SOLNOTEC.SDK.Platform
         /// <summary>Hands the debugging console, or none, to the platform.</summary>
         protected virtual void handleDebug()
         {
+            onConsole = debugSwitch.isOn ? debugSwitch.Log : (Action<string>)null;
             onConsole?.Invoke($"{_name}.handleDebug");
         }
         #endregion
@@ -131,6 +140,7 @@ namespace SOLNOTEC.SDK.Platform
             lock (paired) all = new List<CPLLCSDKPlatformExtension>(paired.Values);
             foreach (var extension in all)
                 extension.Dispose();
+            debugSwitch.Dispose();
             base.Dispose();
         }
     }
