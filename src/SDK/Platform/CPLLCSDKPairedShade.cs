@@ -90,7 +90,7 @@ namespace SOLNOTEC.SDK.Platform
 
         public override string ToString()
         {
-            return $"{nameof(CPLLCSDKPairedShade)}[{triStateDevice().Name}";
+            return $"{nameof(CPLLCSDKPairedShade)}[{triStateDevice().Name}]";
         }
 
         private void shade(SOLNOTECCoverDevice device, bool hasPosition)
