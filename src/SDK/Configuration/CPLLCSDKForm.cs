@@ -43,6 +43,8 @@ namespace SOLNOTEC.SDK.Configuration
         public void addString(string id, string label, string placeholder, string defaultValue, bool required, bool secret) { add(id, "string", label, defaultValue, placeholder, required, secret); }
         public void addBool(string id, bool defaultValue) { add(id, "boolean", id, defaultValue); }
         public void addNumber(string id, double defaultValue) { add(id, "number", id, defaultValue); }
+        /// <summary>The option to show a relay also as a light (read by Polling).</summary>
+        public void addAsLight(bool defaultValue) { addBool(SOLNOTECNodeS.stateId, defaultValue); }
         public void addPollingSeconds() { add(pollingSeconds, "number", pollingSeconds, (double)defPollingSeconds); }
 
         public void addTempScale()

@@ -59,6 +59,7 @@ namespace SOLNOTEC.SDK.Platform
             Settings.defRoom = true;
             Settings.defTileOnly = true;
             Settings.defAuto = "OPEN";
+            Settings.hasActions = true;
             
             SensorDevice = new CPLLCSDKDeviceRelay(Base, Dev);
             SensorDevice.establishAttributes(ApplyConfigurationItems);

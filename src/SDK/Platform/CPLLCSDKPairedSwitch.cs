@@ -1,11 +1,12 @@
 /*
  * Presents a relay accessory as a switch entity backed by a CPLLCSDKDeviceRelay, optionally
- * alongside a pairedController of type q. Link and Update act on the SDK device first and then,
+ * alongside a pairedController of type q (Polling). Link and Update act on the SDK device first and then,
  * only when pairedController is set, on the controller. A configuration pass that leaves eDict
  * empty also refreshes state, starts a polling update when the device has polling, and passes one
  * received boolean to the controller.
  */
 using SOLNOTEC.BaseClass;
+using SOLNOTEC.SDK.Configuration;
 using SOLNOTEC.SDK.Device;
 using SOLNOTEC.SDK.Definitions;
 using SOLNOTEC.SDK.Platform;
@@ -20,7 +21,7 @@ namespace SOLNOTEC.SDK.Platform
   public class CPLLCSDKPairedSwitch : CPLLCSDKPlatformExtension
   {
     private SOLNOTECRelayDevice relayDevice;
-    private q pairedController;
+    private Polling pairedController;
     private CPLLCSDKDeviceRelay sdkRelay;
     private bool isPlainValue;
 
@@ -104,5 +105,70 @@ namespace SOLNOTEC.SDK.Platform
     public override void onInitialize() => this.GetSdkDevice().updateUIInitialize();
 
     public override void onUpdate() => this.GetSdkDevice().updateUI();
+
+    public CPLLCSDKPairedSwitch(
+      CPLLCSDKPlatform owner,
+      SOLNOTECRelayDevice device,
+      bool testing = false)
+      : base(owner, device.ID)
+    {
+      this.Device = (SOLNOTECBaseDevice) device;
+      this.SetDevice(device);
+      this.Base = (CPLLCSDKPlatformExtension) this;
+      this.Entity = this.Base;
+      this.disposeWrapper = new Action(this.DisposeSdkDevice);
+      this._module = ab.jt(-653397273);
+      this.isTesting = testing;
+      this.Settings.isTesting = testing;
+      this.UxCategory = Definitions.DeviceUxCategory.Outlet;
+      this.Settings.ui = SOLNOTECSettings.defScreen;
+      this.Settings.coverType = CoverType.open;
+      this.Settings.uiTitle = SOLNOTECNodeS.statOpening;
+      this.Settings.isDevice = true;
+      this.Settings.iconClose = SOLNOTECNodeS.statClose;
+      this.Settings.textClose = SOLNOTECNodeS.textClose;
+      this.Settings.uiClose = SOLNOTECNodeS.actClose;
+      this.Settings.uiCloseFeedback = SOLNOTECNodeS.actClose;
+      this.Settings.hasClose = true;
+      this.Settings.iconOpen = SOLNOTECNodeS.statOpen;
+      this.Settings.textOpen = SOLNOTECNodeS.textOpen;
+      this.Settings.uiOpen = SOLNOTECNodeS.actOpen;
+      this.Settings.uiOpenFeedback = SOLNOTECNodeS.actOpen;
+      this.Settings.hasOpen = true;
+      this.Settings.promptScreen = true;
+      this.Settings.promptClick = true;
+      this.Settings.promptFields = true;
+      this.Settings.promptPin = true;
+      this.Settings.promptAuto = true;
+      this.Settings.promptAutoSeconds = true;
+      this.Settings.promptFeedback = false;
+      this.Settings.promptTileOnly = true;
+      this.Settings.promptPolling = device.hasPolling;
+      this.Settings.promptIcons = true;
+      this.Settings.defClick = true;
+      this.Settings.defFeedback = false;
+      this.Settings.defHome = false;
+      this.Settings.defRoom = true;
+      this.Settings.defTileOnly = true;
+      this.Settings.defAuto = SOLNOTECNodeS.textOpen;
+      this.Settings.useOnlyFeedback = false;
+      this.Settings.forceFeedback = false;
+      this.Settings.hasActions = true;
+      this.Settings.hasEvents = true;
+      this.SetSdkDevice(new CPLLCSDKDeviceRelay(this.Base, this.GetDevice()));
+      // As in the outlet: the "as light" option and the paired controller only when owner.fgc().
+      if (owner.fgc())
+        this.GetSdkDevice().addAttributes = () => nd.addAsLight(false);
+      this.GetSdkDevice().establishAttributes(new DelegateDataDrivenConfigurationController.ApplyConfigurationItemValuesFunc(this.ApplyConfigurationItems));
+      this.GetSdkDevice().establishProperties();
+      if (owner.fgc())
+        this.pairedController = new Polling(this, device);
+    }
+
+    private void DisposeSdkDevice()
+    {
+      this.GetSdkDevice()?.Dispose();
+      this.pairedController?.Dispose();
+    }
   }
 }

@@ -52,6 +52,9 @@ namespace SOLNOTEC.SDK.Platform
         /// <summary>True when paired devices offer a list name.</summary>
         public bool promptLists { get; set; }
 
+        /// <summary>True when the platform's relays may also be shown as lights (the "as light" option and Polling).</summary>
+        public virtual bool fgc() { return false; }
+
         #region CONFIGURATION
         protected virtual ConfigurationItemErrors ApplyConfigurationItems(DataDrivenConfigurationController.ApplyConfigurationAction action, string stepId, IDictionary<string, DriverEntityValue?> values)
         {
