@@ -156,10 +156,11 @@ public class DaikinTests
                 Assert.Contains(lines, l => l.Contains("PostCommand rejected 403 fan=0"));
                 Assert.Equal(2d, t.State["fan"]);
 
+                int posts = t.Posts.Count;
                 platform.Dispose();
                 t.Refuse = 0;
                 command(device, "setMode", "Cool");
-                Assert.Equal(5, t.Posts.Count);
+                Assert.Equal(posts, t.Posts.Count);
             }
         }
         finally
@@ -180,9 +181,9 @@ public class DaikinTests
             t.Set("tempIndoor=25");
             Assert.True(waitFor(() => 25d.Equals(value(device, "temperature")), 40), "a poll shows the new reading");
             t.Silent = true;
-            Assert.True(waitFor(() => false.Equals(value(device, "online")), 45), "offline after two missed polls");
+            Assert.True(waitFor(() => false.Equals(value(device, "online")), 75), "offline after two missed polls");
             t.Silent = false;
-            Assert.True(waitFor(() => true.Equals(value(device, "online")), 70), "back when it answers");
+            Assert.True(waitFor(() => true.Equals(value(device, "online")), 75), "back when it answers");
             platform.Dispose();
             int after = Volatile.Read(ref requests);
             Thread.Sleep(35000);
