@@ -241,7 +241,7 @@ namespace SOLNOTEC.SDK
 
             _properties.Add(new KeyValuePair<string, DriverEntityPropertyDefinition>(name, def));
 
-            onConsole?.Invoke(string.Format("TypeDef{{{0}}}.AddProperty {1}:{2} typeRef={3}   itemTypeRef={4}",
+            onConsole?.Invoke(string.Format("TypeDef{{{0}}}.AddProperty {1}:{2}/{3} typeRef={4}   itemTypeRef={5}",
                 Name,
                 name,
                 driver,

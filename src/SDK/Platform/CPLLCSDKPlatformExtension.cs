@@ -41,6 +41,8 @@ namespace SOLNOTEC.SDK.Platform
         public bool isTesting { get; set; }
         public SOLNOTECSettings Settings { get; } = new SOLNOTECSettings();
         public DeviceUxCategory UxCategory { get; set; }
+        /// <summary>The events this device offers the host, by name.</summary>
+        public Dictionary<string, SOLNOTECEvent> Events { get; } = new Dictionary<string, SOLNOTECEvent>();
 
         /// <summary>No licence client is part of this framework: a paired device is not licensed.</summary>
         public bool isLicensed { get { return false; } }
@@ -62,6 +64,13 @@ namespace SOLNOTEC.SDK.Platform
         public virtual void Update() { onConsole?.Invoke($"{_module} {_name} Update"); }
         public virtual void onInitialize() { onUpdate(); }
         public virtual void onUpdate() { Update(); }
+
+        /// <summary>Fires the event of that name; an unknown name is ignored.</summary>
+        public virtual void Trigger(string name)
+        {
+            if (Events.ContainsKey(name))
+                Events[name].Trigger();
+        }
 
         public virtual void onLicenseExpired()
         {
