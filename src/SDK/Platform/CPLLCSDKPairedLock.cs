@@ -50,7 +50,7 @@ namespace SOLNOTEC.SDK.Platform
 
         public override string ToString()
         {
-            return $"{nameof(CPLLCSDKPairedLock)}[{lockDevice().Name}";
+            return $"{nameof(CPLLCSDKPairedLock)}[{lockDevice().Name}]";
         }
 
         public override void updateDevice(SOLNOTECBaseDevice device)
