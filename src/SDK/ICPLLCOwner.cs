@@ -9,5 +9,6 @@ namespace SOLNOTEC.SDK
     {
         bool isTesting { get; }
         ReflectedAttributeDriverEntity Entity { get; }
+        SOLNOTECSettings Settings { get; }
     }
 }

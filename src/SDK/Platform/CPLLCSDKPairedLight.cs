@@ -17,6 +17,39 @@ namespace SOLNOTEC.SDK.Platform
         public Action<CPLLCSDKPairedLight> onApplied;
 
         public SOLNOTECLightDevice Light { get => Dev; }
+
+        public CPLLCSDKPairedLight(CPLLCSDKPlatform owner, SOLNOTECLightDevice device, bool testing = false) : base (owner, device.ID)
+        {
+            Device = device;
+            Dev = device;
+            Base = this;
+            Entity = this;
+            disposeWrapper = () => disposeManaged();
+            _module = "PairedLight";
+            isTesting = testing;
+            Settings.isTesting = testing;
+            UxCategory = DeviceUxCategory.Light;
+
+            Settings.isSerial = false;
+            Settings.isDevice = true;
+            Settings.hasActions = false;
+            Settings.hasEvents = false;
+            Settings.hasUi = false;
+            Settings.hasClick = false;
+            Settings.hasTileOnly = false;
+            Settings.hasPin = false;
+            Settings.defHome = false;
+            Settings.defRoom = false;
+            Settings.defClick = false;
+            Settings.defFeedback = false;
+            Settings.defTileOnly = false;
+            Settings.promptPolling = Dev.hasPolling;
+
+            removePropertiesUI();
+
+            LightDevice = new CPLLCSDKDeviceLight(this, Dev);
+            LightDevice.establishAttributes(ApplyConfigurationItems);
+        }
         
         public override string ToString()
         {
@@ -66,10 +99,11 @@ namespace SOLNOTEC.SDK.Platform
             
             base.ApplyConfigurationItems(action, stepId, values);
 
-            if(eDict.Count == 0 && Dev.hasPolling)
+            if(eDict.Count == 0)
             {
                 LightDevice.handleInitialization();
-                Dev.pollingUpdate();
+                if(Dev.hasPolling)
+                    Dev.pollingUpdate();
             }
 
             if(eDict.Count == 0)
@@ -96,6 +130,11 @@ namespace SOLNOTEC.SDK.Platform
             {
                 onException("Could not Perform Update", e);
             }
+        }
+
+        private void disposeManaged()
+        {
+            LightDevice?.Dispose();
         }
     }
 }

@@ -27,6 +27,38 @@ namespace SOLNOTEC.SDK.Platform
         /// </summary>
         private readonly Dictionary<int, SOLNOTECRelayDevice> _relays;
         private readonly Dictionary<int, string> _deviceNames;
+        public CPLLCSDKPairedListRelays(CPLLCSDKPlatform owner, SOLNOTECBaseDevice device, bool testing = false) : base(owner, device.ID)
+        {
+            Device = device;
+            pairedDevice(device);
+            Base = this;
+            Entity = this;
+            disposeWrapper = disposeSdk;
+            _module = nameof(CPLLCSDKPairedListRelays);
+            isTesting = testing;
+            Settings.isTesting = testing;
+            UxCategory = DeviceUxCategory.Other;
+            _relays = new Dictionary<int, SOLNOTECRelayDevice>();
+            _deviceNames = new Dictionary<int, string>();
+            Settings.ui = SOLNOTECSettings.defScreen;
+            Settings.coverType = CoverType.open;
+            Settings.uiTitle = SOLNOTECNodeS.statOpening;
+            Settings.isDevice = true;
+            Settings.iconClose = SOLNOTECNodeS.statClose;
+            Settings.textClose = SOLNOTECNodeS.textClose;
+            Settings.iconOpen = SOLNOTECNodeS.statOpen;
+            Settings.textOpen = SOLNOTECNodeS.textOpen;
+            Settings.promptScreen = true;
+            Settings.promptPin = true;
+            Settings.defHome = false;
+            Settings.defRoom = true;
+            Settings.hasActions = true;
+            Settings.hasEvents = false;
+
+            sdkDevice(new CPLLCSDKDeviceListRelays(Base, pairedDevice()));
+            sdkDevice().establishAttributes(ApplyConfigurationItems);
+            sdkDevice().establishProperties();
+        }
         private SOLNOTECBaseDevice pairedDevice() { return _pairedDevice; }
         private void pairedDevice(SOLNOTECBaseDevice value) { _pairedDevice = value; }
         private CPLLCSDKDeviceListRelays sdkDevice() { return _sdkDevice; }
@@ -142,6 +174,11 @@ namespace SOLNOTEC.SDK.Platform
         public override void onUpdate()
         {
             sdkDevice().updateUI();
+        }
+
+        private void disposeSdk()
+        {
+            sdkDevice()?.Dispose();
         }
 
     }

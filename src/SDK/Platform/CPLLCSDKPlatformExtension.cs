@@ -41,6 +41,8 @@ namespace SOLNOTEC.SDK.Platform
         public bool isTesting { get; set; }
         public SOLNOTECSettings Settings { get; } = new SOLNOTECSettings();
         public DeviceUxCategory UxCategory { get; set; }
+        /// <summary>Own properties by name (SOLNOTECProperty&lt;T&gt;), shown to the host when set.</summary>
+        public Dictionary<string, object> Properties { get; } = new Dictionary<string, object>();
 
         /// <summary>No licence client is part of this framework: a paired device is not licensed.</summary>
         public bool isLicensed { get { return false; } }

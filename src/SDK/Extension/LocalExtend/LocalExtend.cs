@@ -1,0 +1,4 @@
+// Imported by CPLLCSDKDeviceListInterlock; none of its types is used there.
+namespace SOLNOTEC.SDK.Extension.LocalExtend
+{
+}

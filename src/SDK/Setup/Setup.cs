@@ -1,0 +1,4 @@
+// Imported by CPLLCSDKDeviceListInterlock; its setup is the owner's SOLNOTECSettings.
+namespace SOLNOTEC.SDK.Setup
+{
+}
