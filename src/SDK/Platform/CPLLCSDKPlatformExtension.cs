@@ -43,6 +43,8 @@ namespace SOLNOTEC.SDK.Platform
         public DeviceUxCategory UxCategory { get; set; }
         /// <summary>The events this device offers the host, by name.</summary>
         public Dictionary<string, SOLNOTECEvent> Events { get; } = new Dictionary<string, SOLNOTECEvent>();
+        /// <summary>Own properties by name (SOLNOTECProperty&lt;T&gt;), shown to the host when set.</summary>
+        public Dictionary<string, object> Properties { get; } = new Dictionary<string, object>();
 
         /// <summary>No licence client is part of this framework: a paired device is not licensed.</summary>
         public bool isLicensed { get { return false; } }
