@@ -336,7 +336,7 @@ namespace SOLNOTEC.Support {
                 if (!string.IsNullOrEmpty(username)) {
                     flags |= 0x80;
                 }
-                if (!string.IsNullOrEmpty(password)) {
+                if (!string.IsNullOrEmpty(username) && !string.IsNullOrEmpty(password)) {
                     flags |= 0x40;
                 }
 
@@ -353,7 +353,7 @@ namespace SOLNOTEC.Support {
                     if (!string.IsNullOrEmpty(username)) {
                         Utf(body, username);
                     }
-                    if (!string.IsNullOrEmpty(password)) {
+                    if (!string.IsNullOrEmpty(username) && !string.IsNullOrEmpty(password)) {
                         Utf(body, password);
                     }
 
