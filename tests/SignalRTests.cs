@@ -1,0 +1,54 @@
+using System;
+using System.Text;
+using System.Threading.Tasks;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.SignalR;
+using Microsoft.Extensions.DependencyInjection;
+using Newtonsoft.Json.Linq;
+using SOLNOTEC.Support;
+using Xunit;
+
+public class SignalRTests
+{
+    public class Hub1 : Hub
+    {
+        public static HubCallerContext last;
+
+        public override Task OnConnectedAsync()
+        {
+            last = Context;
+            return Clients.Caller.SendAsync("hello", Context.GetHttpContext().Request.Query["access_token"].ToString(), 7);
+        }
+    }
+
+    // Job 3: a hub's invocation reaches onInvocation with its arguments and the token; its close message, onClosed.
+    [Fact]
+    public void InvocationTokenAndClose()
+    {
+        var (app, local) = Net.Web(b => b.Services.AddSignalR(), app => app.MapHub<Hub1>("/hub"));
+        var token = "e30." + Convert.ToBase64String(Encoding.UTF8.GetBytes("{\"exp\":4102444800}")).TrimEnd('=') + ".sig";
+        var sr = new SOLNOTECSignalR();
+        try
+        {
+            string target = null, closed = null;
+            JArray args = null;
+            sr.onInvocation = (t, a) => { args = a; target = t; };
+            sr.onClosed = why => closed = why;
+            sr.Link(local.Replace("ws://", "http://") + "/hub", token);
+            sr.Open();
+            Assert.True(Net.Until(() => target != null));
+            Assert.Equal("hello", target);
+            Assert.Equal(token, (string)args[0]);
+            Assert.Equal(7, (int)args[1]);
+
+            Hub1.last.Abort();
+            Assert.True(Net.Until(() => closed != null));
+            Assert.StartsWith("closed", closed);
+        }
+        finally
+        {
+            sr.Dispose();
+            app.StopAsync().GetAwaiter().GetResult();
+        }
+    }
+}
