@@ -25,7 +25,7 @@ public class SignalRTests
     [Fact]
     public void InvocationTokenAndClose()
     {
-        var (app, local) = Net.Web(b => b.Services.AddSignalR(), app => app.MapHub<Hub1>("/hub"));
+        var (app, local) = MessagingServers.Web(b => b.Services.AddSignalR(), app => app.MapHub<Hub1>("/hub"));
         var token = "e30." + Convert.ToBase64String(Encoding.UTF8.GetBytes("{\"exp\":4102444800}")).TrimEnd('=') + ".sig";
         var sr = new SOLNOTECSignalR();
         try
@@ -36,13 +36,13 @@ public class SignalRTests
             sr.onClosed = why => closed = why;
             sr.Link(local.Replace("ws://", "http://") + "/hub", token);
             sr.Open();
-            Assert.True(Net.Until(() => target != null));
+            Assert.True(MessagingServers.Until(() => target != null));
             Assert.Equal("hello", target);
             Assert.Equal(token, (string)args[0]);
             Assert.Equal(7, (int)args[1]);
 
             Hub1.last.Abort();
-            Assert.True(Net.Until(() => closed != null));
+            Assert.True(MessagingServers.Until(() => closed != null));
             Assert.StartsWith("closed", closed);
         }
         finally
