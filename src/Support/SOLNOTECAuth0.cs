@@ -217,7 +217,7 @@ namespace SOLNOTEC.Support
         string tokenCall(SOLNOTECHttp response, Dictionary<string, string> values)
         {
             onConsole?.Invoke("SOLNOTECAuth0.tokenCall " + values["grant_type"]);
-            string url = baseUrl + "token";
+            string url = baseUrl + "oauth/token";
             string json = JsonConvert.SerializeObject(values);
             string nonce = String.Empty, body = String.Empty;
             for (int attempt = 0; attempt < 2; attempt++)
@@ -253,7 +253,7 @@ namespace SOLNOTEC.Support
         {
             onConsole?.Invoke("SOLNOTECAuth0.proof " + method + " " + target + " nonce:" + nonce);
             long issued = (long)(DateTime.UtcNow - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalSeconds;
-            string header = "{\"alg\":\"ES256\",\"jwt\":\"DPoP\",\"jwk\":" + publicJwk() + "}";
+            string header = "{\"alg\":\"ES256\",\"typ\":\"dpop+jwt\",\"jwk\":" + publicJwk() + "}";
             string payload = String.Format("{{\"jti\":\"{0}\",\"htm\":\"{1}\",\"htu\":\"{2}\",\"iat\":{3}", Guid.NewGuid(), method, target, issued) + (nonce.Length > 0 ? ",\"nonce\":\"" + nonce + "\"" : String.Empty) + "}";
             string signingInput = CPLLCP256.base64Url(Encoding.UTF8.GetBytes(header)) + "." + CPLLCP256.base64Url(Encoding.UTF8.GetBytes(payload));
             byte[] signature = key.sign(Encoding.ASCII.GetBytes(signingInput));
@@ -345,7 +345,7 @@ namespace SOLNOTEC.Support
                 using (SOLNOTECHttp response = client())
                 {
                     List<string> parameters = new List<string> { "response_type", "code", "client_id", clientId, "redirect_uri", redirectUri, "audience", audience, "scope", scope, "state", randomString(32), "code_challenge", challenge, "code_challenge_method", "S256" };
-                    if (useDPoP) parameters.AddRange(new string[] { "DPoP", thumbprint() });
+                    if (useDPoP) parameters.AddRange(new string[] { "dpop_jkt", thumbprint() });
                     foreach (KeyValuePair<string, string> pair in authorizeExtra) parameters.AddRange(new string[] { pair.Key, pair.Value });
                     string body = response.getString("authorize?" + form(parameters.ToArray()), 1);
                     Uri landed = response.landed(ref body, 10);

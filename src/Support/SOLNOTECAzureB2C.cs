@@ -272,7 +272,7 @@ namespace SOLNOTEC.Support
                     "scope", b2cScope),
                     null, cForm);
                 if (this.acceptTokens(raw)) return true; // refreshed without user interaction
-                if (SOLNOTECAuth0.fgq(http))
+                if (SOLNOTECAuth0.lostReply(http))
                 {
                     this.report("refresh refused: " + (http.Answered ? string.Format("status {0}", http.Status) : http.NoAnswerReason));
                 }
@@ -327,7 +327,7 @@ namespace SOLNOTEC.Support
         private bool failed(SOLNOTECHttp http, String phase)
         {
             onConsole?.Invoke("failed: " + phase);
-            if (!SOLNOTECAuth0.fgq(http)) return false;
+            if (!SOLNOTECAuth0.lostReply(http)) return false;
             this.report(http.Answered ? string.Format("HTTP {0} during {1}", http.Status, phase) : "no answer during " + phase + " (" + http.NoAnswerReason + ")");
             this.backOff(http);
             return true;
@@ -493,7 +493,7 @@ namespace SOLNOTEC.Support
                         "code_verifier", verifier), null, cForm);
                     if (this.acceptTokens(raw))
                         return true;
-                    if (!SOLNOTECAuth0.fgq(http))
+                    if (!SOLNOTECAuth0.lostReply(http))
                         break;
                 }
                 this.backOff(http);

@@ -18,12 +18,20 @@ namespace SOLNOTEC.Support
     {
         #region Constants
 
-        // modulus and generator of the secure remote password group
+        // modulus (the RFC 3526 3072-bit prime) and generator of the secure remote password group
         private static readonly BigInteger sN_HEX = HexToInt(
             "FFFFFFFFFFFFFFFFC90FDAA22168C234C4C6628B80DC1CD129024E088A67CC74" +
             "020BBEA63B139B22514A08798E3404DDEF9519B3CD3A431B302B0A6DF25F1437" +
             "4FE1356D6D51C245E485B576625E7EC6F44C42E9A637ED6B0BFF5CB6F406B7ED" +
-            "EE386BFB5A899FA5AE9F24117C4B1FE649286651ECE65381FFFFFFFFFFFFFFFF");
+            "EE386BFB5A899FA5AE9F24117C4B1FE649286651ECE45B3DC2007CB8A163BF05" +
+            "98DA48361C55D39A69163FA8FD24CF5F83655D23DCA3AD961C62F356208552BB" +
+            "9ED529077096966D670C354E4ABC9804F1746C08CA18217C32905E462E36CE3B" +
+            "E39E772C180E86039B2783A2EC07A28FB5C55DF06F4C52C9DE2BCBF695581718" +
+            "3995497CEA956AE515D2261898FA051015728E5A8AAAC42DAD33170D04507A33" +
+            "A85521ABDF1CBA64ECFB850458DBEF0A8AEA71575D060C7DB3970F85A6E1E4C7" +
+            "ABF5AE8CDB0933D71E8C94E04A25619DCEE3D2261AD2EE6BF12FFA06D98A0864" +
+            "D87602733EC86A64521F2B18177B200CBBE117577A615D6C770988C0BAD946E2" +
+            "08E24FA074E5AB3143DB5BFCE0FD108E4B82D120A93AD2CAFFFFFFFFFFFFFFFF");
 
         private static readonly BigInteger sG = new BigInteger(2);
 
@@ -134,7 +142,7 @@ namespace SOLNOTEC.Support
 
         #endregion
 
-        #region USER_PASSWORD_AUTH
+        #region USER_SRP_AUTH
 
         /// <summary>
         /// Store the login credentials, optionally restoring a previously saved refresh token pipe.
@@ -387,7 +395,7 @@ namespace SOLNOTEC.Support
                     "AWSCognitoIdentityProviderService.InitiateAuth",
                     new Dictionary<string, object>
                     {
-                        { "AuthFlow", "USER_PASSWORD_AUTH" },
+                        { "AuthFlow", "USER_SRP_AUTH" },
                         { "ClientId", mClientId },
                         { "AuthParameters", pParameters }
                     },
@@ -438,8 +446,8 @@ namespace SOLNOTEC.Support
                 Dictionary<string, string> pResponse = new Dictionary<string, string>
                 {
                     { "USERNAME", pId },
-                    { "SECRET_BLOCK", pSecretBlock },
-                    { "SIGNATURE", pSignature },
+                    { "PASSWORD_CLAIM_SECRET_BLOCK", pSecretBlock },
+                    { "PASSWORD_CLAIM_SIGNATURE", pSignature },
                     { "TIMESTAMP", pTimestamp }
                 };
 
@@ -600,7 +608,7 @@ namespace SOLNOTEC.Support
 
                 if (!pHttp.Succeeded)
                 {
-                    string pError = (string)pBody?["message"] ?? String.Format("HTTP Status: {0}", pHttp.Status);
+                    string pError = (string)pBody?["__type"] ?? String.Format("HTTP Status: {0}", pHttp.Status);
 
                     error = pError.Substring(pError.LastIndexOf('#') + 1);
 
@@ -642,7 +650,7 @@ namespace SOLNOTEC.Support
             using (HMACSHA256 hmac = new HMACSHA256(salt))
                 prk = hmac.ComputeHash(ikm);
 
-            List<byte> info = new List<byte>(Encoding.UTF8.GetBytes("00")) { 0x01 };
+            List<byte> info = new List<byte>(Encoding.UTF8.GetBytes("Caldera Derived Key")) { 0x01 };
             byte[] okm;
 
             using (HMACSHA256 hmac = new HMACSHA256(prk))
