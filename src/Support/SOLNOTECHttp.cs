@@ -44,6 +44,7 @@ namespace SOLNOTEC.Support
         private readonly bool followRedirects;
         private string baseUrl = string.Empty;
         private string name = string.Empty;
+        private int timeOut = 30;
 
         public bool Answered { get; private set; }
         public int Status { get; private set; }
@@ -68,8 +69,8 @@ namespace SOLNOTEC.Support
         /// <summary>Seconds a request may take.</summary>
         public int TimeOut
         {
-            get { return (int)client.Timeout.TotalSeconds; }
-            set { client.Timeout = TimeSpan.FromSeconds(value > 0 ? value : 30); }
+            get { return timeOut; }
+            set { timeOut = value > 0 ? value : 30; }   // per request: HttpClient.Timeout is fixed once a request was sent
         }
 
         /// <param name="keepCookies">keep the cookies that replies set across calls</param>
@@ -84,7 +85,7 @@ namespace SOLNOTEC.Support
                 CookieContainer = new CookieContainer(),
                 AutomaticDecompression = DecompressionMethods.All
             };
-            client = new HttpClient(handler) { Timeout = TimeSpan.FromSeconds(30) };
+            client = new HttpClient(handler) { Timeout = System.Threading.Timeout.InfiniteTimeSpan };
         }
 
         /// <summary>Sets the base address that relative paths go to, the time-out in seconds (0: default) and a label for the log.</summary>
@@ -110,7 +111,7 @@ namespace SOLNOTEC.Support
             return string.Join("&", parts);
         }
 
-        /// <summary>The address a request goes to: relative paths under the base, and the host setting applied.</summary>
+        /// <summary>The address a request goes to, with the host setting applied.</summary>
         public static Uri local(string url)
         {
             var uri = new Uri(url);
@@ -124,10 +125,10 @@ namespace SOLNOTEC.Support
         {
             url = url ?? string.Empty;
             if (url.StartsWith("http://", StringComparison.OrdinalIgnoreCase) || url.StartsWith("https://", StringComparison.OrdinalIgnoreCase))
-                return local(url);
+                return new Uri(url);
             if (string.IsNullOrEmpty(baseUrl))
                 throw new InvalidOperationException("SOLNOTECHttp has no base address for " + url);
-            return local(baseUrl.TrimEnd('/') + "/" + url.TrimStart('/'));
+            return new Uri(baseUrl.TrimEnd('/') + "/" + url.TrimStart('/'));
         }
 
         /// <summary>GETs a page; the body is returned whatever the status, null when nothing answered.</summary>
@@ -171,12 +172,18 @@ namespace SOLNOTEC.Support
             Status = 0;
             NoAnswerReason = null;
             Location = null;
+            Response?.Dispose();
+            Response = null;
             try
             {
-                var uri = resolve(url);
+                var asked = resolve(url);
+                var uri = local(asked.AbsoluteUri);
                 onConsole?.Invoke($"{name} {method} {uri}");
                 using (var request = new HttpRequestMessage(method, uri))
+                using (var timer = new System.Threading.CancellationTokenSource(TimeSpan.FromSeconds(timeOut)))
                 {
+                    if (uri.Authority != asked.Authority)
+                        request.Headers.Host = asked.Authority;   // a mapped host still names the service it stands for
                     if (body != null)
                     {
                         request.Content = new ByteArrayContent(Encoding.UTF8.GetBytes(body));
@@ -188,14 +195,13 @@ namespace SOLNOTEC.Support
                             if (!request.Headers.TryAddWithoutValidation(header.Key, header.Value))
                                 request.Content?.Headers.TryAddWithoutValidation(header.Key, header.Value);
 
-                    Response?.Dispose();
-                    Response = client.SendAsync(request).GetAwaiter().GetResult();
+                    Response = client.SendAsync(request, timer.Token).GetAwaiter().GetResult();
                     Answered = true;
                     Status = (int)Response.StatusCode;
                     var location = Response.Headers.Location;
                     if (location != null)
                         Location = location.IsAbsoluteUri ? location : new Uri(uri, location);
-                    string text = Response.Content.ReadAsStringAsync().GetAwaiter().GetResult();
+                    string text = Response.Content.ReadAsStringAsync(timer.Token).GetAwaiter().GetResult();
                     onConsole?.Invoke($"{name} {method} {uri} -> {Status}");
                     return text;
                 }
