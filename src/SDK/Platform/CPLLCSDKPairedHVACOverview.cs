@@ -14,6 +14,31 @@ namespace SOLNOTEC.SDK.Platform
         private SOLNOTECBaseDevice Virtual;
         private CPLLCSDKDeviceHVACOverview HVACDevice;
         private bool isApplied = false;
+
+        public CPLLCSDKPairedHVACOverview(CPLLCSDKPlatform owner, SOLNOTECBaseDevice device, bool testing = false) : base (owner, device.ID)
+        {
+            Device = device;
+            Virtual = device;
+            Base = this;
+            Entity = this;
+            disposeWrapper = () => HVACDevice?.Dispose();
+            _module = "PairedHVACOverview";
+            isTesting = testing;
+            Settings.isTesting = testing;
+            UxCategory = DeviceUxCategory.Hvac;
+
+            Settings.coverType = Virtual.Name;
+            Settings.isDevice = true;
+            Settings.tempScale = owner.tempScale;
+            Settings.promptScreen = true;
+            Settings.promptPin = true;
+            Settings.defRoom = true;
+
+            HVACDevice = new CPLLCSDKDeviceHVACOverview(Base, Virtual);
+            HVACDevice.establishAttributes(ApplyConfigurationItems);
+
+            HVACDevice.establishProperties();
+        }
         
         public override string ToString()
         {
