@@ -52,6 +52,9 @@ namespace SOLNOTEC.SDK.Platform
         /// <summary>True when paired devices offer a list name.</summary>
         public bool promptLists { get; set; }
 
+        /// <summary>True when paired fans show as the host's native fans rather than the framework tile.</summary>
+        public bool useNativeFans { get; set; }
+
         #region CONFIGURATION
         protected virtual ConfigurationItemErrors ApplyConfigurationItems(DataDrivenConfigurationController.ApplyConfigurationAction action, string stepId, IDictionary<string, DriverEntityValue?> values)
         {
