@@ -4,15 +4,20 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using Crestron.DeviceDrivers.EntityModel;
+using Crestron.DeviceDrivers.SDK;
 using Crestron.SimplSharp;
+using SOLNOTEC.SDK.DaikinOne.Platform;
+using SOLNOTEC.SDK.Platform;
 using SOLNOTEC.License;
 using SOLNOTEC.Support;
 using Xunit;
 
+[Collection("console")]
 public class LicenseTests
 {
     [Fact]
-    public void DebugSwitchFollowsTheDriverFlagFileAndDriverStart()
+    public void DriverDebugFollowsItsFlagFileAndDriverStart()
     {
         var lines = new ConcurrentQueue<string>();
         var previous = CrestronConsole.output;
@@ -21,29 +26,22 @@ public class LicenseTests
         SOLNOTECFileFlag.defaultFolder = folder;
         try
         {
-            var assembly = typeof(SOLNOTECDebugSwitch).Assembly;
-            var changes = new BlockingCollection<bool>();
-            using (var debug = new SOLNOTECDebugSwitch(assembly, "DaikinOne", false) { onChanged = changes.Add })
-            {
-                debug.Start();
-                debug.Log("while off");
-                var flag = Path.Combine(folder, assembly.GetName().Name);
-                File.WriteAllText(flag, "");
-                Assert.True(changes.TryTake(out var on, 5000) && on && debug.isOn);
-                debug.Log("hello");
-                File.Delete(flag);
-                Assert.True(changes.TryTake(out var off, 5000) && !off && !debug.isOn);
-                Assert.Equal(new[] { $"DaikinOne {debug.driverVersion} debug on", "DaikinOne hello", $"DaikinOne {debug.driverVersion} debug off" },
-                    lines.Where(l => l.StartsWith("DaikinOne ")));
-            }
+            var flag = Path.Combine(folder, typeof(SOLNOTECDebugSwitch).Assembly.GetName().Name);
+            var platform = new Platform(new DriverControllerCreationArgs(), new DriverImplementationResources());
+            File.WriteAllText(flag, "");
+            Assert.True(DaikinTests.waitFor(() => lines.Contains("Daikin One setConsole"), 5));
+            File.Delete(flag);
+            Assert.True(DaikinTests.waitFor(() => lines.Any(l => l.StartsWith("Daikin One ") && l.EndsWith(" debug off")), 5));
+            platform.Dispose();
+            Assert.Contains(lines, l => l.StartsWith("Daikin One ") && l.EndsWith(" debug on"));
 
-            using (var atStart = new SOLNOTECDebugSwitch(typeof(SOLNOTECDebugSwitch).Assembly, "AtStart", true))
-            {
-                atStart.Start();
-                atStart.Log("hi");
-                Assert.True(atStart.isOn);
-                Assert.Equal(new[] { $"AtStart {atStart.driverVersion} debug on from driver start", "AtStart hi" }, lines.Where(l => l.StartsWith("AtStart ")));
-            }
+            CPLLCSDKPlatform.debugAtStart = true;
+            lines.Clear();
+            platform = new Platform(new DriverControllerCreationArgs(), new DriverImplementationResources());
+            CPLLCSDKPlatform.debugAtStart = false;
+            Assert.Contains(lines, l => l.StartsWith("Daikin One ") && l.EndsWith("debug on from driver start"));
+            Assert.Contains("Daikin One Platform rebuilding the driver UI", lines);
+            platform.Dispose();
         }
         finally
         {

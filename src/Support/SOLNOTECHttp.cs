@@ -116,7 +116,9 @@ namespace SOLNOTEC.Support
         {
             var uri = new Uri(url);
             string target;
-            if (hosts.TryGetValue(uri.Authority, out target) || hosts.TryGetValue(uri.Host, out target))
+            bool mapped;
+            lock (hosts) mapped = hosts.TryGetValue(uri.Authority, out target) || hosts.TryGetValue(uri.Host, out target);
+            if (mapped)
                 return new Uri(target.TrimEnd('/') + uri.PathAndQuery);
             return uri;
         }
