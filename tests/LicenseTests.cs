@@ -40,7 +40,7 @@ public class LicenseTests
             platform = new Platform(new DriverControllerCreationArgs(), new DriverImplementationResources());
             CPLLCSDKPlatform.debugAtStart = false;
             Assert.Contains(lines, l => l.StartsWith("Daikin One ") && l.EndsWith("debug on from driver start"));
-            Assert.Contains("Daikin One Platform rebuilding the driver UI", lines);
+            Assert.True(DaikinTests.waitFor(() => lines.Contains("Daikin One setConsole"), 5));
             platform.Dispose();
         }
         finally
