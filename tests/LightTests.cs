@@ -21,8 +21,8 @@ public class LightTests
 
     class TestRelay : SOLNOTECRelayDevice
     {
-        public override void open() { isOn = true; }
-        public override void close() { isOn = false; }
+        public override void open() { isOn = false; }
+        public override void close() { isOn = true; }
     }
 
     class TestButtons : SOLNOTECListButtonsDevice
@@ -84,8 +84,8 @@ public class LightTests
         var p = platform();
         var device = new SOLNOTECBaseDevice { ID = "list", Name = "Relays", isAvailable = true };
         var paired = new CPLLCSDKPairedListRelays(p, device);
-        var pump = new TestRelay { ID = "r1", Name = "Pump" };
-        var gate = new TestRelay { ID = "r2", Name = "Gate", isOn = true };
+        var pump = new TestRelay { ID = "r1", Name = "Pump", isOn = true };
+        var gate = new TestRelay { ID = "r2", Name = "Gate" };
         paired.setRelay(1, pump);
         paired.setRelay(2, gate);
         p.establishPairedDevice(paired, device, DeviceUxCategory.Other);
@@ -94,7 +94,7 @@ public class LightTests
         Assert.Equal("CLOSE", paired.PropertyValues["state1"]);
         Assert.Equal("OPEN", paired.PropertyValues["state2"]);
         Assert.True(paired.InvokeCommand("OPEN1"));
-        Assert.True(pump.isOn);
+        Assert.False(pump.isOn);
         paired.Update();
         Assert.Equal("OPEN", paired.PropertyValues["state1"]);
 

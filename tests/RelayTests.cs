@@ -19,8 +19,8 @@ public class RelayTests
     class Relay : SOLNOTECRelayDevice
     {
         public int polls, opens, closes;
-        public override void open() { opens++; isOn = true; }
-        public override void close() { closes++; isOn = false; }
+        public override void open() { opens++; isOn = false; }
+        public override void close() { closes++; isOn = true; }
         public override void pollingUpdate() { polls++; }
     }
 
@@ -62,14 +62,14 @@ public class RelayTests
     public void OutletSwitchesShowsRaisesEventsRunsAutoAndTakesAsLight()
     {
         var platform = new TestPlatform(light: true);
-        var device = relay(on: true);
+        var device = relay();
         var outlet = pair(new CPLLCSDKPairedOutlet(platform, device), platform, device,
             (SOLNOTECNodeS.actAutoS, 1.0), (SOLNOTECNodeS.stateId, true));
         Assert.True(offers(outlet, SOLNOTECNodeS.stateId));
         Assert.Equal(SOLNOTECNodeS.textOpen, prop(outlet, "state"));
         Assert.Equal(SOLNOTECNodeS.statOpen, prop(outlet, "icon"));
         Assert.Equal(true, prop(outlet, SOLNOTECNodeS.stateId));
-        Assert.Equal(true, prop(outlet, Polling.lightOn));
+        Assert.Equal(false, prop(outlet, Polling.lightOn));
 
         Assert.True(outlet.InvokeCommand(SOLNOTECNodeS.textClose));
         outlet.Update();
@@ -77,7 +77,7 @@ public class RelayTests
         Assert.Equal(SOLNOTECNodeS.textClose, prop(outlet, "state"));
         Assert.Equal(SOLNOTECNodeS.statClose, prop(outlet, "icon"));
         Assert.Equal(1, outlet.EventCounts[SOLNOTECNodeS.textClose]);
-        Assert.Equal(false, prop(outlet, Polling.lightOn));
+        Assert.Equal(true, prop(outlet, Polling.lightOn));
 
         // defAuto (open) after the configured second in the closed state.
         for (int i = 0; i < 50 && device.opens == 0; i++) Thread.Sleep(100);
@@ -91,7 +91,7 @@ public class RelayTests
     public void SwitchWithoutPairedControllerRefreshesOnlyTheRelay()
     {
         var platform = new TestPlatform();
-        var device = relay();
+        var device = relay(on: true);
         var sw = pair(new CPLLCSDKPairedSwitch(platform, device), platform, device);
         Assert.False(offers(sw, SOLNOTECNodeS.stateId));
         Assert.Equal(SOLNOTECNodeS.textClose, prop(sw, "state"));
@@ -112,7 +112,7 @@ public class RelayTests
     public void InputBooleanIsASensorTileWithActionsAndAuto()
     {
         var platform = new TestPlatform();
-        var device = relay();
+        var device = relay(on: true);
         var input = pair(new CPLLCSDKPairedInputBoolean(platform, device), platform, device);
         Assert.Equal(DeviceUxCategory.Sensor, input.UxCategory);
         Assert.Equal("INPUT BOOLEAN", prop(input, "title"));
@@ -131,7 +131,7 @@ public class RelayTests
     public void PersonShowsPresenceWithEventsAndNoActions()
     {
         var platform = new TestPlatform();
-        var device = relay();
+        var device = relay(on: true);
         var person = pair(new CPLLCSDKPairedPerson(platform, device), platform, device);
         Assert.Equal("present", prop(person, "icon"));
         Assert.Equal(person.Settings.textClose, prop(person, "state"));
@@ -140,7 +140,7 @@ public class RelayTests
         Assert.True(person.InvokeCommand(CPLLCSDKDevice.click));
         Assert.Equal(0, device.opens + device.closes);
 
-        device.isOn = true;
+        device.isOn = false;
         person.Update();
         Assert.Equal("absent", prop(person, "icon"));
         Assert.Equal(person.Settings.textOpen, prop(person, "state"));
@@ -151,13 +151,13 @@ public class RelayTests
     public void ZoneShowsItsTextsWithEventsAndNoActions()
     {
         var platform = new TestPlatform();
-        var device = relay(on: true);
+        var device = relay();
         var zone = pair(new CPLLCSDKPairedZone(platform, device), platform, device);
         Assert.Equal(DeviceUxCategory.Sensor, zone.UxCategory);
         Assert.Equal(zone.Settings.textOpen, prop(zone, "state"));
         Assert.Equal(new[] { CPLLCSDKDevice.click }, zone.CommandHandlers.Keys.ToArray());
 
-        device.isOn = false;
+        device.isOn = true;
         zone.Update();
         Assert.Equal(zone.Settings.textClose, prop(zone, "state"));
         Assert.Equal(zone.Settings.iconClose, prop(zone, "icon"));

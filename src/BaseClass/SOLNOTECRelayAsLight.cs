@@ -27,7 +27,7 @@ namespace SOLNOTEC.BaseClass
         public override void setOn(bool on)
         {
             onConsole?.Invoke($"{Name}.setOn({on})");
-            if (on) Relay.open(); else Relay.close();
+            if (on) Relay.close(); else Relay.open();
             sync();
         }
 

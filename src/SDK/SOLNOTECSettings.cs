@@ -31,8 +31,8 @@ namespace SOLNOTEC.SDK
     public static class SOLNOTECNodeS
     {
         public const string statOpening = "STATE";
-        public const string statClose = "OFF";
-        public const string statOpen = "ON";
+        public const string statClose = "ON";
+        public const string statOpen = "OFF";
         public const string statStop = "STOPPED";
         public const string textClose = "CLOSE";
         public const string textOpen = "OPEN";

@@ -66,7 +66,7 @@ namespace SOLNOTEC.SDK.Device
             foreach (var slot in slots())
             {
                 owner.SetPropertyValue("name" + slot.Key, slotName(slot.Key, slot.Value));
-                if (slot.Value != null) owner.SetPropertyValue("state" + slot.Key, slot.Value.isOn ? Settings.textOpen : Settings.textClose);
+                if (slot.Value != null) owner.SetPropertyValue("state" + slot.Key, slot.Value.isOn ? Settings.textClose : Settings.textOpen);
             }
         }
 

@@ -4,7 +4,7 @@ using SOLNOTEC.SDK.Platform;
 namespace SOLNOTEC.SDK.Device
 {
     /// <summary>
-    /// The relay entity the host sees: the relay's state as open (on) or closed (off), and the open
+    /// The relay entity the host sees: the relay's state as closed (on) or open (off), and the open
     /// and close actions that switch it. A tile click toggles it when the installer allows clicks;
     /// feedback-only tiles (eatClick) swallow the click.
     /// </summary>
@@ -17,7 +17,7 @@ namespace SOLNOTEC.SDK.Device
             relay = device;
         }
 
-        protected override bool? isOpen() { return relay.isOn; }
+        protected override bool? isOpen() { return !relay.isOn; }
 
         protected override void open()
         {
@@ -37,7 +37,7 @@ namespace SOLNOTEC.SDK.Device
             if (Settings.eatClick)
                 owner.CommandHandlers[click] = a => onConsole?.Invoke($"{relay.Name} click eaten");
             else if (Settings.hasActions && Settings.promptClick && nd.getBool(click))
-                owner.CommandHandlers[click] = a => { if (relay.isOn) close(); else open(); };
+                owner.CommandHandlers[click] = a => { if (relay.isOn) open(); else close(); };
         }
     }
 }
