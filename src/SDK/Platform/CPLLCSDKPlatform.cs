@@ -49,6 +49,8 @@ namespace SOLNOTEC.SDK.Platform
             _is_hybrid = debugAtStart;
             debugSwitch = new SOLNOTECDebugSwitch(GetType().Assembly, name, debugAtStart) { onException = onException, onChanged = on => handleDebug() };
             debugSwitch.Start();
+            if (debugSwitch.isOn)
+                handleDebug();
         }
 
         /// <summary>The console while debugging, else null.</summary>
