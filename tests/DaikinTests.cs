@@ -170,24 +170,27 @@ public class DaikinTests
     }
 
     [Fact]
-    public void SilentThermostatGoesOfflineAfterMissedPollsAndBackAndUnloadStopsPolling()
+    public void SilentThermostatGoesOfflineAfterMissedPollsBacksOffAndUnloadStopsPolling()
     {
         using (var t = thermostat("127.0.0.6", 8081, "AB:06"))
         {
-            int requests = 0;
-            t.onConsole = l => { if (l.Contains(" GET ")) Interlocked.Increment(ref requests); };
+            var polls = new List<DateTime>();
+            t.onConsole = l => { if (l.Contains(" GET /thermostat")) lock (polls) polls.Add(DateTime.UtcNow); };
+            int count() { lock (polls) return polls.Count; }
             var (platform, _) = start("127.0.0.6");
             var device = paired(platform, 1)[0];
             t.Set("tempIndoor=25");
             Assert.True(waitFor(() => 25d.Equals(value(device, "temperature")), 40), "a poll shows the new reading");
             t.Silent = true;
             Assert.True(waitFor(() => false.Equals(value(device, "online")), 75), "offline after two missed polls");
+            int missed = count();
             t.Silent = false;
             Assert.True(waitFor(() => true.Equals(value(device, "online")), 75), "back when it answers");
+            lock (polls) Assert.True((polls[missed - 1] - polls[missed - 2]).TotalSeconds < 45 && (polls[missed] - polls[missed - 1]).TotalSeconds > 45, "the interval doubled while none answered");
             platform.Dispose();
-            int after = Volatile.Read(ref requests);
+            int after = count();
             Thread.Sleep(35000);
-            Assert.Equal(after, Volatile.Read(ref requests));
+            Assert.Equal(after, count());
         }
     }
 }
