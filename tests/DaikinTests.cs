@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Linq;
 using System.Threading;
 using Crestron.DeviceDrivers.EntityModel;
@@ -20,17 +19,6 @@ using Xunit;
 public class DaikinTests
 {
     private static readonly DataDrivenConfigurationController.ApplyConfigurationAction Create = DataDrivenConfigurationController.ApplyConfigurationAction.Create;
-
-    internal static bool waitFor(Func<bool> condition, int seconds)
-    {
-        var watch = Stopwatch.StartNew();
-        while (!condition())
-        {
-            if (watch.Elapsed.TotalSeconds > seconds) return false;
-            Thread.Sleep(100);
-        }
-        return true;
-    }
 
     internal static ThermostatStandIn thermostat(string address, int port, string serial, string mdnsModel = null, params string[] state)
     {
@@ -53,7 +41,7 @@ public class DaikinTests
 
     internal static List<ReflectedAttributeDriverEntity> paired(Platform platform, int count)
     {
-        Assert.True(waitFor(() => platform.PairedDevices.Count >= count, 20), "paired devices");
+        Assert.True(MessagingServers.Until(() => platform.PairedDevices.Count >= count, 20), "paired devices");
         var devices = platform.PairedDevices.OrderBy(d => d.ControllerId).ToList();
         foreach (var device in devices)
             device.ConfigurationController.ApplyConfiguration(Create, "Start", new Dictionary<string, DriverEntityValue?>());
@@ -180,12 +168,12 @@ public class DaikinTests
             var (platform, _) = start("127.0.0.6");
             var device = paired(platform, 1)[0];
             t.Set("tempIndoor=25");
-            Assert.True(waitFor(() => 25d.Equals(value(device, "temperature")), 40), "a poll shows the new reading");
+            Assert.True(MessagingServers.Until(() => 25d.Equals(value(device, "temperature")), 40), "a poll shows the new reading");
             t.Silent = true;
-            Assert.True(waitFor(() => false.Equals(value(device, "online")), 75), "offline after two missed polls");
+            Assert.True(MessagingServers.Until(() => false.Equals(value(device, "online")), 75), "offline after two missed polls");
             int missed = count();
             t.Silent = false;
-            Assert.True(waitFor(() => true.Equals(value(device, "online")), 75), "back when it answers");
+            Assert.True(MessagingServers.Until(() => true.Equals(value(device, "online")), 75), "back when it answers");
             lock (polls) Assert.True((polls[missed - 1] - polls[missed - 2]).TotalSeconds < 45 && (polls[missed] - polls[missed - 1]).TotalSeconds > 45, "the interval doubled while none answered");
             platform.Dispose();
             int after = count();

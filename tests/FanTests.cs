@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Threading;
 using Crestron.DeviceDrivers.EntityModel;
 using Crestron.DeviceDrivers.EntityModel.Data;
@@ -61,13 +60,6 @@ public class FanTests
         return paired;
     }
 
-    static bool waitFor(Func<bool> done)
-    {
-        var clock = Stopwatch.StartNew();
-        while (!done() && clock.ElapsedMilliseconds < 4000) Thread.Sleep(50);
-        return done();
-    }
-
     static void shows(CPLLCSDKPlatformExtension paired, string state, string icon)
     {
         Assert.Equal(state, paired.PropertyValues["state"]);
@@ -91,7 +83,7 @@ public class FanTests
         Assert.Equal(1, paired.EventCounts[CLOSE]);
 
         // defAuto (OPEN): off after the configured second.
-        Assert.True(waitFor(() => !fan.isOn));
+        Assert.True(MessagingServers.Until(() => !fan.isOn, 4));
         paired.Update();
         shows(paired, OPEN, "HIDE");
         Assert.Equal(1, paired.EventCounts[OPEN]);
@@ -133,7 +125,7 @@ public class FanTests
         paired.Update();
         shows(paired, CLOSE, "TOGGLE");
 
-        Assert.True(waitFor(() => !fire.isOn));
+        Assert.True(MessagingServers.Until(() => !fire.isOn, 4));
         paired.Update();
         shows(paired, OPEN, "TOGGLE");
     }

@@ -10,13 +10,6 @@ using Xunit;
 
 public class HelperTests
 {
-    static bool waitFor(Func<bool> done, int ms = 5000)
-    {
-        var until = DateTime.UtcNow.AddMilliseconds(ms);
-        while (!done() && DateTime.UtcNow < until) Thread.Sleep(20);
-        return done();
-    }
-
     [Fact]
     public void SchedulerFiresOnceReportsPastMissedAndClockJump()
     {
@@ -29,7 +22,7 @@ public class HelperTests
         s.scheduleStart();
         s.scheduleEvent("past", DateTime.UtcNow.AddMinutes(-1));
         s.scheduleEvent("soon", DateTime.UtcNow.AddMilliseconds(300));
-        Assert.True(waitFor(() => fired.Count > 0));
+        Assert.True(MessagingServers.Until(() => fired.Count > 0, 5));
         Thread.Sleep(700);
         Assert.Equal(new[] { "soon" }, fired);
         Assert.Contains("scheduleEvent(past) IS IN THE PAST AND WILL NOT BE CALLED!", console);
@@ -43,7 +36,7 @@ public class HelperTests
         var remembered = ((DateTime)wall.GetValue(s)).AddMinutes(-10);
         wall.SetValue(s, remembered);
         ((List<SOLNOTECScheduleEvent>)typeof(SOLNOTECScheduler).GetField("active", flags).GetValue(s))[0].datetime = remembered.AddMinutes(4);
-        Assert.True(waitFor(() => jumps.Count > 0));
+        Assert.True(MessagingServers.Until(() => jumps.Count > 0, 5));
         Assert.Equal(new[] { "jumped" }, missed);
         Assert.InRange(jumps[0].TotalMinutes, 9.9, 10.5);
         Assert.Equal(new[] { "soon" }, fired);

@@ -29,9 +29,9 @@ public class LicenseTests
             var flag = Path.Combine(folder, typeof(SOLNOTECDebugSwitch).Assembly.GetName().Name);
             var platform = new Platform(new DriverControllerCreationArgs(), new DriverImplementationResources());
             File.WriteAllText(flag, "");
-            Assert.True(DaikinTests.waitFor(() => lines.Contains("Daikin One setConsole"), 5));
+            Assert.True(MessagingServers.Until(() => lines.Contains("Daikin One setConsole"), 5));
             File.Delete(flag);
-            Assert.True(DaikinTests.waitFor(() => lines.Any(l => l.StartsWith("Daikin One ") && l.EndsWith(" debug off")), 5));
+            Assert.True(MessagingServers.Until(() => lines.Any(l => l.StartsWith("Daikin One ") && l.EndsWith(" debug off")), 5));
             platform.Dispose();
             Assert.Contains(lines, l => l.StartsWith("Daikin One ") && l.EndsWith(" debug on"));
 
@@ -40,7 +40,7 @@ public class LicenseTests
             platform = new Platform(new DriverControllerCreationArgs(), new DriverImplementationResources());
             CPLLCSDKPlatform.debugAtStart = false;
             Assert.Contains(lines, l => l.StartsWith("Daikin One ") && l.EndsWith("debug on from driver start"));
-            Assert.True(DaikinTests.waitFor(() => lines.Contains("Daikin One setConsole"), 5));
+            Assert.True(MessagingServers.Until(() => lines.Contains("Daikin One setConsole"), 5));
             platform.Dispose();
         }
         finally

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Threading;
 using Crestron.DeviceDrivers.EntityModel;
 using Crestron.DeviceDrivers.EntityModel.Data;
@@ -49,13 +48,6 @@ public class ShadeTests
         return shade.ConfigurationController.ApplyConfiguration(DataDrivenConfigurationController.ApplyConfigurationAction.Create, "x", values);
     }
 
-    static bool waitFor(System.Func<bool> done)
-    {
-        var clock = Stopwatch.StartNew();
-        while (!done() && clock.ElapsedMilliseconds < 4000) Thread.Sleep(50);
-        return done();
-    }
-
     [Fact]
     public void TriStateShadeShowsItsStatesTakesItsActionsAndClosesByItself()
     {
@@ -77,7 +69,7 @@ public class ShadeTests
         Assert.Equal(SOLNOTECNodeS.textOpen, shade.PropertyValues["state"]);
         Assert.Equal(SOLNOTECNodeS.actOpen, shade.PropertyValues["ui"]);
         // The auto action (close by default) after the configured second.
-        Assert.True(waitFor(() => gate.state == SOLNOTECTriState.Closing));
+        Assert.True(MessagingServers.Until(() => gate.state == SOLNOTECTriState.Closing, 4));
         Assert.Equal(new[] { "open", "stop", "close" }, gate.sent);
     }
 
