@@ -5,7 +5,9 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using Crestron.DeviceDrivers.EntityModel;
+using Crestron.DeviceDrivers.EntityModel.Data;
 using Crestron.DeviceDrivers.SDK;
+using Crestron.DeviceDrivers.SDK.EntityModel;
 using Crestron.SimplSharp;
 using SOLNOTEC.SDK.DaikinOne.Platform;
 using SOLNOTEC.SDK.Platform;
@@ -27,13 +29,24 @@ public class LicenseTests
         try
         {
             var flag = Path.Combine(folder, typeof(SOLNOTECDebugSwitch).Assembly.GetName().Name);
-            var platform = new Platform(new DriverControllerCreationArgs(), new DriverImplementationResources());
+            using var thermostat = DaikinTests.thermostat("127.0.0.7", 8081, "AB:07");
+            var (platform, _) = DaikinTests.start("127.0.0.7");
+            var device = DaikinTests.paired(platform, 1)[0];
+            // A device paired while debug is off logs exactly while it is on.
+            bool configureLogs()
+            {
+                lines.Clear();
+                device.ConfigurationController.ApplyConfiguration(DataDrivenConfigurationController.ApplyConfigurationAction.Create, "Start", new Dictionary<string, DriverEntityValue?>());
+                return lines.Any(l => l.StartsWith("Daikin One ") && l.EndsWith(" configuration step Start"));
+            }
             File.WriteAllText(flag, "");
             Assert.True(MessagingServers.Until(() => lines.Contains("Daikin One setConsole"), 5));
+            Assert.Contains(lines, l => l.StartsWith("Daikin One ") && l.EndsWith(" debug on"));
+            Assert.True(configureLogs());
             File.Delete(flag);
             Assert.True(MessagingServers.Until(() => lines.Any(l => l.StartsWith("Daikin One ") && l.EndsWith(" debug off")), 5));
+            Assert.False(configureLogs());
             platform.Dispose();
-            Assert.Contains(lines, l => l.StartsWith("Daikin One ") && l.EndsWith(" debug on"));
 
             CPLLCSDKPlatform.debugAtStart = true;
             lines.Clear();

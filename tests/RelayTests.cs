@@ -88,19 +88,22 @@ public class RelayTests
     }
 
     [Fact]
-    public void SwitchWithoutPairedControllerRefreshesOnlyTheRelay()
+    public void SwitchSwitchesAndShowsItsLightViewWhenTheAsLightFieldIsSet()
     {
-        var platform = new TestPlatform();
+        var plain = new TestPlatform();
+        var fields = new CPLLCSDKPairedSwitch(plain, relay()).ConfigurationController.Args.Definition.Items.Select(i => i.Id);
+        var platform = new TestPlatform(light: true);
         var device = relay(on: true);
-        var sw = pair(new CPLLCSDKPairedSwitch(platform, device), platform, device);
-        Assert.False(offers(sw, SOLNOTECNodeS.stateId));
+        var asLight = new CPLLCSDKPairedSwitch(platform, relay()).ConfigurationController.Args.Definition.Items.Select(i => i.Id).Except(fields).Single();
+        var sw = pair(new CPLLCSDKPairedSwitch(platform, device), platform, device, (asLight, true));
         Assert.Equal(SOLNOTECNodeS.textClose, prop(sw, "state"));
+        Assert.Equal(true, prop(sw, Polling.lightOn));
 
         Assert.True(sw.InvokeCommand(SOLNOTECNodeS.textOpen));
         sw.Update();
         Assert.Equal(SOLNOTECNodeS.textOpen, prop(sw, "state"));
         Assert.Equal(1, sw.EventCounts[SOLNOTECNodeS.textOpen]);
-        Assert.Null(prop(sw, Polling.lightOn));
+        Assert.Equal(false, prop(sw, Polling.lightOn));
 
         // The click option is on by default: a tile click toggles the relay.
         Assert.True(sw.InvokeCommand(CPLLCSDKDevice.click));
@@ -135,6 +138,7 @@ public class RelayTests
         var person = pair(new CPLLCSDKPairedPerson(platform, device), platform, device);
         Assert.Equal("present", prop(person, "icon"));
         Assert.Equal(person.Settings.textClose, prop(person, "state"));
+        Assert.Equal("person", prop(person, "ui"));
         Assert.False(person.InvokeCommand(SOLNOTECNodeS.textOpen));
         Assert.False(person.InvokeCommand(SOLNOTECNodeS.textClose));
         Assert.True(person.InvokeCommand(CPLLCSDKDevice.click));
@@ -161,6 +165,7 @@ public class RelayTests
         zone.Update();
         Assert.Equal(zone.Settings.textClose, prop(zone, "state"));
         Assert.Equal(zone.Settings.iconClose, prop(zone, "icon"));
+        Assert.Equal(zone.Settings.uiCloseFeedback, prop(zone, "ui"));
         Assert.Equal(1, zone.EventCounts[zone.Settings.textClose]);
         Assert.Equal(0, zone.EventCounts[zone.Settings.textOpen]);
     }

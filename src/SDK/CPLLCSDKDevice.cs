@@ -143,7 +143,8 @@ namespace SOLNOTEC.SDK
             owner.SetPropertyValue("online", device.isAvailable);
             bool? now = isOpen();
             if (now == null) return;
-            bool useFeedback = Settings.useOnlyFeedback || Settings.forceFeedback || Settings.defFeedback;
+            // A tile without actions shows its feedback screens.
+            bool useFeedback = !Settings.hasActions || Settings.useOnlyFeedback || Settings.forceFeedback || Settings.defFeedback;
             owner.SetPropertyValue("state", now.Value ? Settings.textOpen : Settings.textClose);
             owner.SetPropertyValue("icon", now.Value ? Settings.iconOpen : Settings.iconClose);
             owner.SetPropertyValue("ui", now.Value ? (useFeedback ? Settings.uiOpenFeedback : Settings.uiOpen) : (useFeedback ? Settings.uiCloseFeedback : Settings.uiClose));

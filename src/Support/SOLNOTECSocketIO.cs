@@ -47,7 +47,8 @@ namespace SOLNOTEC.Support
       lock (sync)
       {
         string host = (url ?? "").Replace("http://", "ws://").Replace("https://", "wss://").TrimEnd('/');
-        if (!host.Contains("/socket.io")) host += "/socket.io/";
+        if (!host.Contains("/socket.io")) host += "/socket.io";
+        if (host.EndsWith("/socket.io")) host += "/";
         host = host + (host.Contains("?") ? "&" : "?") + "EIO=4&transport=websocket";
         authToken = token ?? "";
         ready = false;

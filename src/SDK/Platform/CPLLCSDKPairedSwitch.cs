@@ -156,9 +156,10 @@ namespace SOLNOTEC.SDK.Platform
       this.Settings.hasActions = true;
       this.Settings.hasEvents = true;
       this.SetSdkDevice(new CPLLCSDKDeviceRelay(this.Base, this.GetDevice()));
-      // As in the outlet: the "as light" option and the paired controller only when owner.fgc().
+      // As in the outlet: the "as light" option and the paired controller only when owner.fgc();
+      // the option is offered under the id that ApplyConfigurationItems reads.
       if (owner.fgc())
-        this.GetSdkDevice().addAttributes = () => nd.addAsLight(false);
+        this.GetSdkDevice().addAttributes = () => nd.addBool(ab.jt(-653464605), false);
       this.GetSdkDevice().establishAttributes(new DelegateDataDrivenConfigurationController.ApplyConfigurationItemValuesFunc(this.ApplyConfigurationItems));
       this.GetSdkDevice().establishProperties();
       if (owner.fgc())

@@ -31,7 +31,7 @@ namespace SOLNOTEC.SDK.Platform
         protected CPLLCSDKPlatformExtension(CPLLCSDKPlatform owner, string id) : base(id)
         {
             this.owner = owner;
-            onConsole = owner.toConsole;
+            onConsole = line => owner.toConsole?.Invoke(line);
         }
 
         public SOLNOTECBaseDevice Device { get; set; }
@@ -52,7 +52,7 @@ namespace SOLNOTEC.SDK.Platform
         /// <summary>The errors of the last configuration pass; empty when it completed.</summary>
         public Dictionary<string, string> eDict { get { return nd.errors; } }
 
-        /// <summary>The console while debugging, else null.</summary>
+        /// <summary>The console: each line goes to the owner's console while debugging.</summary>
         public Action<string> toConsole { get { return onConsole; } }
 
         public void onException(string message, Exception ex)
