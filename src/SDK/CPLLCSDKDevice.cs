@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using Crestron.DeviceDrivers.EntityModel.Data;
 using Crestron.DeviceDrivers.SDK.EntityModel;
 using SOLNOTEC.BaseClass;
@@ -25,7 +26,8 @@ namespace SOLNOTEC.SDK
         public static string SOLNOTECRegExIP = @"^((25[0-5]|2[0-4]\d|1?\d?\d)\.){3}(25[0-5]|2[0-4]\d|1?\d?\d)(:\d{1,5})?$";
 
         public const string home = "home", room = "room", click = "click", fields = "fields", pin = "pin", feedback = "feedback",
-            tileOnly = "tileOnly", polling = "polling", iconOpen = "iconOpen", iconClose = "iconClose", stopField = "stop", transition = "transition";
+            tileOnly = "tileOnly", polling = "polling", iconOpen = "iconOpen", iconClose = "iconClose", stopField = "stop", transition = "transition",
+            valueArgument = "value";
 
         public Action<string> onConsole;
         public Action<string, Exception> onException;
@@ -148,6 +150,23 @@ namespace SOLNOTEC.SDK
             owner.SetPropertyValue("state", now.Value ? Settings.textOpen : Settings.textClose);
             owner.SetPropertyValue("icon", now.Value ? Settings.iconOpen : Settings.iconClose);
             owner.SetPropertyValue("ui", now.Value ? (useFeedback ? Settings.uiOpenFeedback : Settings.uiOpen) : (useFeedback ? Settings.uiCloseFeedback : Settings.uiClose));
+        }
+        #endregion
+
+        #region COMMANDS
+        /// <summary>Sends a command's value as text; a command without a value is ignored.</summary>
+        protected void withText(IDictionary<string, DriverEntityValue> arguments, Action<string> send)
+        {
+            if (arguments.TryGetValue(valueArgument, out var value) && value.Value != null)
+                send(value.ToString());
+        }
+
+        /// <summary>Sends a command's value as a number; a command without a number is ignored.</summary>
+        protected void withNumber(IDictionary<string, DriverEntityValue> arguments, Action<double> send)
+        {
+            if (arguments.TryGetValue(valueArgument, out var value) &&
+                double.TryParse(value.ToString(), NumberStyles.Float, CultureInfo.InvariantCulture, out double number))
+                send(number);
         }
         #endregion
 

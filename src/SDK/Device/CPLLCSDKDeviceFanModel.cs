@@ -1,6 +1,3 @@
-using System.Collections.Generic;
-using System.Globalization;
-using Crestron.DeviceDrivers.EntityModel.Data;
 using SOLNOTEC.BaseClass;
 using SOLNOTEC.SDK.Platform;
 
@@ -13,7 +10,7 @@ namespace SOLNOTEC.SDK.Device
     /// </summary>
     public class CPLLCSDKDeviceFanModel : CPLLCSDKDevice
     {
-        public const string onCommand = "on", offCommand = "off", setSpeed = "setSpeed", valueArgument = "value", licensed = "licensed";
+        public const string onCommand = "on", offCommand = "off", setSpeed = "setSpeed", licensed = "licensed";
 
         private readonly SOLNOTECFanDevice fan;
 
@@ -28,14 +25,7 @@ namespace SOLNOTEC.SDK.Device
             onConsole?.Invoke($"{fan.Name} handleInitialization;{fan.speeds}");
             owner.CommandHandlers[onCommand] = a => fan.turnOn();
             owner.CommandHandlers[offCommand] = a => fan.turnOff();
-            if (fan.speeds > 0) owner.CommandHandlers[setSpeed] = withSpeed;
-        }
-
-        private void withSpeed(IDictionary<string, DriverEntityValue> arguments)
-        {
-            if (arguments.TryGetValue(valueArgument, out var value) &&
-                double.TryParse(value.ToString(), NumberStyles.Float, CultureInfo.InvariantCulture, out double number))
-                fan.setSpeed((int)number);
+            if (fan.speeds > 0) owner.CommandHandlers[setSpeed] = a => withNumber(a, number => fan.setSpeed((int)number));
         }
 
         /// <summary>Shows the fan's state.</summary>

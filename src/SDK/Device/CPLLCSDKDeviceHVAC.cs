@@ -1,8 +1,4 @@
-using System;
-using System.Collections.Generic;
-using System.Globalization;
 using System.Linq;
-using Crestron.DeviceDrivers.EntityModel.Data;
 using SOLNOTEC.BaseClass;
 using SOLNOTEC.SDK.Platform;
 
@@ -15,7 +11,7 @@ namespace SOLNOTEC.SDK.Device
     public class CPLLCSDKDeviceHVAC : CPLLCSDKDevice
     {
         public const string setMode = "setMode", setFanMode = "setFanMode", setHeat = "setHeatSetPoint", setCool = "setCoolSetPoint",
-            setAuto = "setAutoSetPoint", syncCommand = "sync", valueArgument = "value";
+            setAuto = "setAutoSetPoint", syncCommand = "sync";
 
         private readonly CPLLCHVACDevice hvac;
 
@@ -42,19 +38,6 @@ namespace SOLNOTEC.SDK.Device
             owner.CommandHandlers[setCool] = a => withNumber(a, hvac.setCoolTemp);
             owner.CommandHandlers[setAuto] = a => withNumber(a, hvac.setAutoTemp);
             if (hvac.hasSync) owner.CommandHandlers[syncCommand] = a => hvac.sync();
-        }
-
-        private void withText(IDictionary<string, DriverEntityValue> arguments, Action<string> send)
-        {
-            if (arguments.TryGetValue(valueArgument, out var value) && value.Value != null)
-                send(value.ToString());
-        }
-
-        private void withNumber(IDictionary<string, DriverEntityValue> arguments, Action<double> send)
-        {
-            if (arguments.TryGetValue(valueArgument, out var value) &&
-                double.TryParse(value.ToString(), NumberStyles.Float, CultureInfo.InvariantCulture, out double number))
-                send(number);
         }
 
         public override void updateUI()

@@ -1,7 +1,5 @@
 using System;
-using System.Collections.Generic;
 using System.Globalization;
-using Crestron.DeviceDrivers.EntityModel.Data;
 using SOLNOTEC.BaseClass;
 using SOLNOTEC.SDK.Platform;
 
@@ -14,7 +12,7 @@ namespace SOLNOTEC.SDK.Device
     public class CPLLCSDKDeviceLight : CPLLCSDKDevice
     {
         public const string licensed = "LIGHT_LICENSED", on = "on", level = "level", color = "color", cct = "cct",
-            setOn = "setOn", setLevel = "setLevel", setColor = "setColor", setCCT = "setCCT", valueArgument = "value";
+            setOn = "setOn", setLevel = "setLevel", setColor = "setColor", setCCT = "setCCT";
 
         private readonly SOLNOTECLightDevice light;
 
@@ -33,12 +31,6 @@ namespace SOLNOTEC.SDK.Device
             if (light.isColor) owner.CommandHandlers[setColor] = a => withText(a, light.setColor);
             if (light.isCCT) owner.CommandHandlers[setCCT] = a => withText(a, v => light.setCCT(toInt(v)));
             base.handleInitialization();
-        }
-
-        private void withText(IDictionary<string, DriverEntityValue> arguments, Action<string> send)
-        {
-            if (arguments.TryGetValue(valueArgument, out var value) && value.Value != null)
-                send(value.ToString());
         }
 
         private static int toInt(string value)

@@ -1,7 +1,3 @@
-using System;
-using System.Collections.Generic;
-using System.Globalization;
-using Crestron.DeviceDrivers.EntityModel.Data;
 using SOLNOTEC.BaseClass;
 using SOLNOTEC.SDK.Platform;
 
@@ -14,7 +10,7 @@ namespace SOLNOTEC.SDK.Device
     /// </summary>
     public class CPLLCSDKDeviceShade : CPLLCSDKDevice
     {
-        public const string openCommand = "open", closeCommand = "close", stopCommand = "stop", setPosition = "setPosition", valueArgument = "value";
+        public const string openCommand = "open", closeCommand = "close", stopCommand = "stop", setPosition = "setPosition";
 
         private readonly SOLNOTECCoverDevice cover;
 
@@ -33,15 +29,8 @@ namespace SOLNOTEC.SDK.Device
             owner.CommandHandlers[openCommand] = a => cover.open();
             owner.CommandHandlers[closeCommand] = a => cover.close();
             if (cover.hasStop) owner.CommandHandlers[stopCommand] = a => cover.stop();
-            if (hasPosition) owner.CommandHandlers[setPosition] = withPosition;
+            if (hasPosition) owner.CommandHandlers[setPosition] = a => withNumber(a, number => cover.setPosition((int)number));
             show();
-        }
-
-        private void withPosition(IDictionary<string, DriverEntityValue> arguments)
-        {
-            if (arguments.TryGetValue(valueArgument, out var value) &&
-                double.TryParse(value.ToString(), NumberStyles.Float, CultureInfo.InvariantCulture, out double number))
-                cover.setPosition((int)number);
         }
 
         private void show()
