@@ -44,8 +44,13 @@ public class DaikinTests
         Assert.True(MessagingServers.Until(() => platform.PairedDevices.Count >= count, 20), "paired devices");
         var devices = platform.PairedDevices.OrderBy(d => d.ControllerId).ToList();
         foreach (var device in devices)
-            device.ConfigurationController.ApplyConfiguration(Create, "Start", new Dictionary<string, DriverEntityValue?>());
+            configure(device);
         return devices;
+    }
+
+    internal static void configure(ReflectedAttributeDriverEntity device)
+    {
+        device.ConfigurationController.ApplyConfiguration(Create, "Start", new Dictionary<string, DriverEntityValue?>());
     }
 
     private static object value(ReflectedAttributeDriverEntity device, string name) { return device.PropertyValues.TryGetValue(name, out var v) ? v : null; }

@@ -5,9 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using Crestron.DeviceDrivers.EntityModel;
-using Crestron.DeviceDrivers.EntityModel.Data;
 using Crestron.DeviceDrivers.SDK;
-using Crestron.DeviceDrivers.SDK.EntityModel;
 using Crestron.SimplSharp;
 using SOLNOTEC.SDK.DaikinOne.Platform;
 using SOLNOTEC.SDK.Platform;
@@ -36,7 +34,7 @@ public class LicenseTests
             bool configureLogs()
             {
                 lines.Clear();
-                device.ConfigurationController.ApplyConfiguration(DataDrivenConfigurationController.ApplyConfigurationAction.Create, "Start", new Dictionary<string, DriverEntityValue?>());
+                DaikinTests.configure(device);
                 return lines.Any(l => l.StartsWith("Daikin One ") && l.EndsWith(" configuration step Start"));
             }
             File.WriteAllText(flag, "");

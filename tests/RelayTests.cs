@@ -90,11 +90,10 @@ public class RelayTests
     [Fact]
     public void SwitchSwitchesAndShowsItsLightViewWhenTheAsLightFieldIsSet()
     {
-        var plain = new TestPlatform();
-        var fields = new CPLLCSDKPairedSwitch(plain, relay()).ConfigurationController.Args.Definition.Items.Select(i => i.Id);
+        IEnumerable<string> fields(TestPlatform on) => new CPLLCSDKPairedSwitch(on, relay()).ConfigurationController.Args.Definition.Items.Select(i => i.Id);
         var platform = new TestPlatform(light: true);
         var device = relay(on: true);
-        var asLight = new CPLLCSDKPairedSwitch(platform, relay()).ConfigurationController.Args.Definition.Items.Select(i => i.Id).Except(fields).Single();
+        var asLight = fields(platform).Except(fields(new TestPlatform())).Single();
         var sw = pair(new CPLLCSDKPairedSwitch(platform, device), platform, device, (asLight, true));
         Assert.Equal(SOLNOTECNodeS.textClose, prop(sw, "state"));
         Assert.Equal(true, prop(sw, Polling.lightOn));
