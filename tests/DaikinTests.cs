@@ -108,7 +108,7 @@ public class DaikinTests
     [Fact]
     public void MdnsFindsOnlyTheThermostatModelsWithNoAddressTyped()
     {
-        using (var craig = thermostat("127.0.0.3", 8081, "AB:CD-2:03", "craig"))
+        using (var craig = thermostat("127.0.0.3", 8081, "AB:CD-2:03", "craig", "mode=0"))
         using (var other = thermostat("127.0.0.4", 8081, "AB:CD:04", "other"))
         {
             var (platform, _) = start("");
@@ -116,6 +116,7 @@ public class DaikinTests
             Thread.Sleep(1000);
             Assert.Equal("ABCD03", platform.PairedDevices.Single().ControllerId);
             Assert.Equal("Living Room", value(devices[0], "name"));
+            Assert.Equal("Off", value(devices[0], "mode"));            // mode 0 is off
             platform.Dispose();
         }
     }
@@ -135,9 +136,10 @@ public class DaikinTests
                 command(device, "setHeatSetPoint", 23.5);
                 command(device, "setCoolSetPoint", 21);
                 command(device, "setAutoSetPoint", 22);
+                command(device, "setMode", "Off");
                 command(device, "setMode", "Heat");
                 command(device, "setFanMode", "On");
-                Assert.Equal(new[] { "hspActive=23.5:cspActive=25.5", "hspActive=19:cspActive=21", "hspActive=20:cspActive=24", "mode=1", "fan=2" }, t.Posts);
+                Assert.Equal(new[] { "hspActive=23.5:cspActive=25.5", "hspActive=19:cspActive=21", "hspActive=20:cspActive=24", "mode=0", "mode=1", "fan=2" }, t.Posts);
                 Assert.Equal(1d, t.State["mode"]);
 
                 t.DealerAssist = true;

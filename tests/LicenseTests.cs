@@ -41,9 +41,12 @@ public class LicenseTests
             Assert.True(MessagingServers.Until(() => lines.Contains("Daikin One setConsole"), 5));
             Assert.Contains(lines, l => l.StartsWith("Daikin One ") && l.EndsWith(" debug on"));
             Assert.True(configureLogs());
+            var held = platform.toConsole;
             File.Delete(flag);
             Assert.True(MessagingServers.Until(() => lines.Any(l => l.StartsWith("Daikin One ") && l.EndsWith(" debug off")), 5));
             Assert.False(configureLogs());
+            held("held");                                   // debug off stops the logger: a console handed on earlier is silent
+            Assert.DoesNotContain(lines, l => l.EndsWith("held"));
             platform.Dispose();
 
             CPLLCSDKPlatform.debugAtStart = true;

@@ -89,6 +89,9 @@ public class LightTests
         paired.setRelay(1, pump);
         paired.setRelay(2, gate);
         p.establishPairedDevice(paired, device, DeviceUxCategory.Other);
+        int requested = paired.DefinitionVersion;
+        Assert.Null(paired.ConfigurationController.ApplyConfiguration(DataDrivenConfigurationController.ApplyConfigurationAction.Create, "Request.Attributes", null));
+        Assert.Equal(requested, paired.DefinitionVersion);   // the attribute request sets nothing up
         apply(paired);
         Assert.Equal("Pump", paired.PropertyValues["name1"]);
         Assert.Equal("CLOSE", paired.PropertyValues["state1"]);

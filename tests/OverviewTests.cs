@@ -59,5 +59,7 @@ public class OverviewTests
         Assert.Equal((22.5, "Cool"), ((double)entity.PropertyValues["a.temperature"], (string)entity.PropertyValues["a.mode"]));
         entity.setName(hall, "Upstairs");
         Assert.Equal("Upstairs", entity.PropertyValues["a.name"]);
+        entity.updateDevice(new SOLNOTECBaseDevice { ID = "all", Name = "Everywhere" });
+        Assert.Equal("Paired HVAC Overview: Everywhere", entity.ToString());
     }
 }

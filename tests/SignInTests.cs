@@ -1,4 +1,7 @@
 using System.Collections.Generic;
+using System.Threading;
+using System.Threading.Tasks;
+using Microsoft.AspNetCore.Builder;
 using SignIn;
 using SOLNOTEC.Support;
 using Xunit;
@@ -7,6 +10,8 @@ using Xunit;
 public class SignInTests
 {
     static readonly SignInStandIn standIn = Start();
+    static string down;   // a token endpoint that answers every call 503, counted in lost
+    static int lost;
 
     static SignInStandIn Start()
     {
@@ -16,11 +21,24 @@ public class SignInTests
         lock (SOLNOTECHttp.hosts)
             foreach (string host in new[] { "cognito-idp.us-east-1.amazonaws.com", "cognito-identity.us-east-1.amazonaws.com", "lambda.us-east-1.amazonaws.com", "lambda.eu-west-1.amazonaws.com", "api.standin.test", "b2c.standin.test" })
                 SOLNOTECHttp.hosts[host] = s.url;
+        down = MessagingServers.Web(null, app => app.Run(ctx => { Interlocked.Increment(ref lost); ctx.Response.StatusCode = 503; return Task.CompletedTask; })).Item2.Replace("ws://", "http://");
+        lock (SOLNOTECHttp.hosts) SOLNOTECHttp.hosts["down.standin.test"] = down;
         return s;
     }
 
-    static SOLNOTECAuth0 Auth0(bool dpop, List<string> saved, List<string> invalid) =>
-        new SOLNOTECAuth0(standIn.url, "client", standIn.url + "/callback", "api", "openid offline_access")
+    // A refresh whose reply is lost backs off: the next access posts nothing.
+    static void refreshBacksOff(System.Func<string> access)
+    {
+        int before = lost;
+        Assert.Equal("", access());
+        int posted = lost;
+        Assert.Equal("", access());
+        Assert.True(posted > before);
+        Assert.Equal(posted, lost);
+    }
+
+    static SOLNOTECAuth0 Auth0(bool dpop, List<string> saved, List<string> invalid, string url = null) =>
+        new SOLNOTECAuth0(url ?? standIn.url, "client", standIn.url + "/callback", "api", "openid offline_access")
         { useDPoP = dpop, onToken = saved.Add, onInvalidLogin = () => invalid.Add("invalid") };
 
     [Fact]
@@ -45,6 +63,10 @@ public class SignInTests
         Assert.True(wrong.isRefused);
         Assert.Equal("", wrong.access());                   // locked out: no second try
         Assert.Equal(logins + 1, standIn.logins);
+
+        var unanswered = Auth0(false, saved, invalid, down);
+        unanswered.Link("ann", "right", saved[0]);
+        refreshBacksOff(unanswered.access);
     }
 
     [Fact]
@@ -68,7 +90,7 @@ public class SignInTests
     public void AzureB2CSignsInReadsClaimsRefreshesAndReportsARefusal()
     {
         var invalid = new List<string>();
-        SOLNOTECAzureB2C B2C() => new SOLNOTECAzureB2C("b2c.standin.test", "tenant", "B2C_1_signin", "client", standIn.url + "/callback", "openid offline_access")
+        SOLNOTECAzureB2C B2C(string host = "b2c.standin.test") => new SOLNOTECAzureB2C(host, "tenant", "B2C_1_signin", "client", standIn.url + "/callback", "openid offline_access")
         { onInvalidLogin = () => invalid.Add("invalid") };
         var b2c = B2C();
         b2c.Link("ann", "right");
@@ -84,6 +106,10 @@ public class SignInTests
         Assert.Equal("", wrong.access());
         Assert.Single(invalid);
         Assert.True(wrong.isRefused);
+
+        var unanswered = B2C("down.standin.test");
+        unanswered.Link("ann", "right", "saved");
+        refreshBacksOff(unanswered.access);
     }
 
     [Fact]
@@ -123,5 +149,8 @@ public class SignInTests
         keys.SecretKey = "wrong";
         Assert.Null(aws.getSigned("api.standin.test", "/stage/items", "execute-api", "us-east-1", keys));
         Assert.Equal(403, aws.Status);
+
+        aws.Dispose();                                      // the next call links a new client
+        Assert.Contains("\"function\":\"echo\"", aws.invokeLambda("eu-west-1", "echo", "{}", "AKIDSTANDIN", "secret"));
     }
 }

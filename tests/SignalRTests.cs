@@ -1,4 +1,5 @@
 using System;
+using System.Net.WebSockets;
 using System.Text;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Builder;
@@ -21,11 +22,22 @@ public class SignalRTests
         }
     }
 
-    // Job 3: a hub's invocation reaches onInvocation with its arguments and the token; its close message, onClosed.
+    // Job 3: a hub's invocation reaches onInvocation with its arguments and the token; its close message, onClosed;
+    // so does a socket that the server closes after the handshake with no close message.
     [Fact]
     public void InvocationTokenAndClose()
     {
-        var (app, local) = MessagingServers.Web(b => b.Services.AddSignalR(), app => app.MapHub<Hub1>("/hub"));
+        var (app, local) = MessagingServers.Web(b => b.Services.AddSignalR(), app =>
+        {
+            app.MapHub<Hub1>("/hub");
+            app.Map("/drop", async ctx =>
+            {
+                using var ws = await ctx.WebSockets.AcceptWebSocketAsync();
+                await ws.ReceiveAsync(new byte[256], default);     // the handshake
+                await ws.SendAsync(Encoding.UTF8.GetBytes("{}\u001e"), WebSocketMessageType.Text, true, default);
+                await ws.CloseAsync(WebSocketCloseStatus.NormalClosure, "", default);
+            });
+        });
         var token = "e30." + Convert.ToBase64String(Encoding.UTF8.GetBytes("{\"exp\":4102444800}")).TrimEnd('=') + ".sig";
         var sr = new SOLNOTECSignalR();
         try
@@ -44,6 +56,14 @@ public class SignalRTests
             Hub1.last.Abort();
             Assert.True(MessagingServers.Until(() => closed != null));
             Assert.StartsWith("closed", closed);
+
+            closed = null;
+            var dropped = new SOLNOTECSignalR { silentSeconds = 0, onClosed = why => closed = why };
+            dropped.Link(local.Replace("ws://", "http://") + "/drop", token);
+            dropped.Open();
+            Assert.True(MessagingServers.Until(() => closed != null));
+            Assert.False(dropped.isReady);
+            dropped.Dispose();
         }
         finally
         {

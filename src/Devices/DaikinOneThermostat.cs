@@ -591,7 +591,7 @@ namespace SOLNOTEC.Devices
 			}
 
 			// Always present.
-			modes.Add(@"Schedule", 0.ToString());
+			modes.Add(@"Off", cModeOff.ToString());
 
 			foreach (int item2 in list.Where((int a) => a >= 0).Distinct().OrderBy((int a) => (a == 4) ? 4 : ((a < 1 || a > 3) ? 5 : a)))
 			{
@@ -615,7 +615,7 @@ namespace SOLNOTEC.Devices
 			switch (mode)
 			{
 			case 0:
-				return @"Schedule";
+				return @"Off";
 			case 1:
 				return @"Heat";
 			case 2:

@@ -169,6 +169,8 @@ namespace SOLNOTEC.License
 			isOn = lDesired;
 			if (lDesired)
 				StartLogger();
+			else
+				Logger.Stop();
 
 			onChanged?.Invoke(lDesired);
 		}

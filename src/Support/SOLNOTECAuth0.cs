@@ -201,13 +201,14 @@ namespace SOLNOTEC.Support
         bool refresh()
         {
             onConsole?.Invoke("SOLNOTECAuth0.refresh()");
+            if (now() < coolOffUntil) { onConsole?.Invoke(String.Format("SOLNOTECAuth0.refresh: cooling off for {0:F0}s", coolOffUntil - now())); return false; }
             using (SOLNOTECHttp response = client())
             {
                 var values = new Dictionary<string, string> { { "grant_type", "refresh_token" }, { "client_id", clientId }, { "refresh_token", refreshToken } };
                 string body = tokenCall(response, values);
                 if (applyGrant(body)) return true;
                 int status = response.Status;
-                if (lostReply(response)) { notifyError("renewal lost its reply: " + (response.Answered ? String.Format("status {0}", status) : response.NoAnswerReason)); }
+                if (lostReply(response)) { notifyError("renewal lost its reply: " + (response.Answered ? String.Format("status {0}", status) : response.NoAnswerReason)); grantLost(response); }
                 else { onConsole?.Invoke($"renew refused ({status}); session lost"); dropSession(); }
             }
             return false;

@@ -214,6 +214,7 @@ namespace SOLNOTEC.Support
             onConsole?.Invoke("Dispose");
             sharedHttp?.Dispose();
             sharedHttp = null;
+            linkedHost = string.Empty;
         }
 
     }

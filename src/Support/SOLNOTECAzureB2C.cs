@@ -263,6 +263,11 @@ namespace SOLNOTEC.Support
         private bool refresh()
         {
             onConsole?.Invoke("refresh: refresh token");
+            if (elapsedSeconds() < throttledUntil)
+            {
+                onConsole?.Invoke(String.Format("refresh: backing off for {0:F0} seconds", throttledUntil - elapsedSeconds()));
+                return false;
+            }
             using (SOLNOTECHttp http = this.openHttp())
             {
                 string raw = http.postString(tokenEndpoint, SOLNOTECAzureB2C.form(
@@ -275,6 +280,7 @@ namespace SOLNOTEC.Support
                 if (SOLNOTECAuth0.lostReply(http))
                 {
                     this.report("refresh refused: " + (http.Answered ? string.Format("status {0}", http.Status) : http.NoAnswerReason));
+                    this.backOff(http);
                 }
                 else
                 {

@@ -199,6 +199,8 @@ namespace SOLNOTEC.Support {
 
             if (!isConnected)
                 restart(ws, "no handshake " + reason);
+            else
+                restart(ws, "closed " + reason);
         }
 
         private void restart(CPLLCWS ws, string reason)

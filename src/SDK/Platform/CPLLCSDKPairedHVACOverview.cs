@@ -49,6 +49,7 @@ namespace SOLNOTEC.SDK.Platform
         public override void updateDevice(SOLNOTECBaseDevice device)
         {
             onConsole?.Invoke("HVAC Overview: " + Virtual.Name + " Replacing for Updates");
+            Virtual = device;
         }
         
         public override void Link()

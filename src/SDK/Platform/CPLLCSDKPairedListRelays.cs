@@ -140,8 +140,8 @@ namespace SOLNOTEC.SDK.Platform
         protected override Crestron.DeviceDrivers.SDK.EntityModel.ConfigurationItemErrors ApplyConfigurationItems(Crestron.DeviceDrivers.SDK.EntityModel.DataDrivenConfigurationController.ApplyConfigurationAction               action, string stepId, IDictionary<string, Crestron.DeviceDrivers.EntityModel.Data.DriverEntityValue?> values)
         {
             onConsole?.Invoke($"{nameof(CPLLCSDKPairedListRelays)}.{nameof(ApplyConfigurationItems)}[{pairedDevice().Name}];{action};{stepId}");
-            // The Start step returns null without running the base pass.
-            if (stepId == "Start")
+            // The attribute-request step returns null without running the base pass.
+            if (stepId == "Request.Attributes")
                 return null;
 
             base.ApplyConfigurationItems(action, stepId, values);

@@ -86,8 +86,8 @@ namespace SOLNOTEC.SDK.Platform
         protected override ConfigurationItemErrors ApplyConfigurationItems(DataDrivenConfigurationController.ApplyConfigurationAction action, string stepId, IDictionary<string, DriverEntityValue?> values)
         {
             onConsole?.Invoke($"{nameof(CPLLCSDKPairedLock)}.{nameof(ApplyConfigurationItems)}[{lockDevice().Name}];{action};{stepId}");
-            // The Start step returns null and skips the base pass.
-            if (stepId == "Start")
+            // The attribute-request step returns null and skips the base pass.
+            if (stepId == "Request.Attributes")
                 return null;
 
             base.ApplyConfigurationItems(action, stepId, values);

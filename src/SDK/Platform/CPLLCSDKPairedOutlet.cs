@@ -115,8 +115,8 @@ namespace SOLNOTEC.SDK.Platform
         protected override ConfigurationItemErrors ApplyConfigurationItems(DataDrivenConfigurationController.ApplyConfigurationAction action, string stepId, IDictionary<string, DriverEntityValue?> values)
         {
             onConsole?.Invoke($"{nameof(CPLLCSDKPairedOutlet)}.{nameof(ApplyConfigurationItems)}[{relayDevice().Name}];{action};{stepId}");
-            // The Start step returns null without running the base pass.
-            if (stepId == "Start")
+            // The attribute-request step returns null without running the base pass.
+            if (stepId == "Request.Attributes")
                 return null;
 
             base.ApplyConfigurationItems(action, stepId, values);

@@ -1,7 +1,7 @@
 /*
  * Presents a relay device as a presence sensor: a screen-only display with feedback-only states,
  * events but no actions, and clicks consumed. The close state is shown as present and the open
- * state as absent. Configuration follows the same steps as the other paired devices. The Start
+ * state as absent. Configuration follows the same steps as the other paired devices. The attribute-request
  * step is skipped; once a base pass leaves eDict empty, the SDK relay is set up and pushed, the
  * definition is re-raised, and the device may poll once.
  */
@@ -104,8 +104,8 @@ namespace SOLNOTEC.SDK.Platform
         protected override ConfigurationItemErrors ApplyConfigurationItems(DataDrivenConfigurationController.ApplyConfigurationAction action, string stepId, IDictionary<string, DriverEntityValue?> values)
         {
             onConsole?.Invoke($"{nameof(CPLLCSDKPairedPerson)}.{nameof(ApplyConfigurationItems)}[{relayDevice().Name}];{action};{stepId}");
-            // The Start step returns null and runs nothing else.
-            if (stepId == "Start")
+            // The attribute-request step returns null and runs nothing else.
+            if (stepId == "Request.Attributes")
                 return null;
 
             base.ApplyConfigurationItems(action, stepId, values);

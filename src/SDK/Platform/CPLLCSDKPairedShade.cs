@@ -210,8 +210,8 @@ namespace SOLNOTEC.SDK.Platform
         protected override ConfigurationItemErrors ApplyConfigurationItems(DataDrivenConfigurationController.ApplyConfigurationAction action, string stepId, IDictionary<string, DriverEntityValue?> values)
         {
             onConsole?.Invoke($"{nameof(CPLLCSDKPairedShade)}.{nameof(ApplyConfigurationItems)}[{triStateDevice().Name}];{action};{stepId}");
-            // The Start step returns null before any mode-specific work.
-            if (stepId == "Start")
+            // The attribute-request step returns null before any mode-specific work.
+            if (stepId == "Request.Attributes")
                 return null;
 
             base.ApplyConfigurationItems(action, stepId, values);
