@@ -58,7 +58,7 @@ namespace SOLNOTEC.Support
 
         double refusedUntil;                    // monotonic-seconds point before which logins are refused
         double lastRefusalNotice;               // monotonic-seconds time of the last refusal popup
-        double coolOffUntil;                    // monotonic-seconds point before which no login runs
+        double coolOffUntil;                    // monotonic-seconds point before which no login or renewal runs
         int coolOffSeconds;                     // current escalating cool-off (seconds); 0 = none pending
         bool loginRejected;                     // whether the latest login attempt was refused or cooled off
         double streakStart;                     // monotonic-seconds start of the failed-renewal streak
