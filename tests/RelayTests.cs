@@ -30,7 +30,7 @@ public class RelayTests
         private readonly bool light;
         public TestPlatform(bool light = false)
             : base(new DriverControllerCreationArgs(), new DriverImplementationResources(), new SOLNOTECBaseDevice(), "Test", "Test") { this.light = light; }
-        public override bool fgc() { return light; }
+        public override bool relaysAsLights() { return light; }
     }
 
     static Relay relay(bool on = false, bool polls = false)

@@ -46,7 +46,7 @@ namespace SOLNOTEC.SDK
         }
 
         protected SOLNOTECSettings Settings { get { return owner.Settings; } }
-        protected CPLLCSDKForm nd { get { return owner.nd; } }
+        protected CPLLCSDKForm form { get { return owner.form; } }
 
         #region DEVICE
         /// <summary>True open, false closed, null unknown (or not a two-state device).</summary>
@@ -60,22 +60,22 @@ namespace SOLNOTEC.SDK
         public virtual void establishAttributes(DelegateDataDrivenConfigurationController.ApplyConfigurationItemValuesFunc apply)
         {
             onConsole?.Invoke($"{device.Name} establishAttributes");
-            if (Settings.promptScreen) { nd.addBool(home, Settings.defHome); nd.addBool(room, Settings.defRoom); }
-            if (Settings.promptClick) nd.addBool(click, Settings.defClick);
-            if (Settings.promptFields) nd.addBool(fields, false);
-            if (Settings.promptPin) nd.addString(pin, pin, string.Empty, string.Empty, false, true);
-            if (Settings.promptFeedback) nd.addBool(feedback, Settings.defFeedback);
-            if (Settings.promptTileOnly) nd.addBool(tileOnly, Settings.defTileOnly);
-            if (Settings.promptAuto) nd.addNumber(SOLNOTECNodeS.actAutoM, 0);
-            if (Settings.promptAutoSeconds) nd.addNumber(SOLNOTECNodeS.actAutoS, 0);
-            if (Settings.promptPolling) nd.addBool(polling, true);
-            if (Settings.promptIcons) { nd.addString(iconOpen, iconOpen, string.Empty, Settings.iconOpen, false, false); nd.addString(iconClose, iconClose, string.Empty, Settings.iconClose, false, false); }
-            if (Settings.promptStop) nd.addBool(stopField, true);
-            if (Settings.promptTransition) nd.addNumber(transition, 0);
-            if (Settings.promptListName) nd.addString(CPLLCSDKPlatformExtension.listNameField, CPLLCSDKPlatformExtension.listNameField, string.Empty, device.Name, false, false);
+            if (Settings.promptScreen) { form.addBool(home, Settings.defHome); form.addBool(room, Settings.defRoom); }
+            if (Settings.promptClick) form.addBool(click, Settings.defClick);
+            if (Settings.promptFields) form.addBool(fields, false);
+            if (Settings.promptPin) form.addString(pin, pin, string.Empty, string.Empty, false, true);
+            if (Settings.promptFeedback) form.addBool(feedback, Settings.defFeedback);
+            if (Settings.promptTileOnly) form.addBool(tileOnly, Settings.defTileOnly);
+            if (Settings.promptAuto) form.addNumber(SOLNOTECNodeS.actAutoM, 0);
+            if (Settings.promptAutoSeconds) form.addNumber(SOLNOTECNodeS.actAutoS, 0);
+            if (Settings.promptPolling) form.addBool(polling, true);
+            if (Settings.promptIcons) { form.addString(iconOpen, iconOpen, string.Empty, Settings.iconOpen, false, false); form.addString(iconClose, iconClose, string.Empty, Settings.iconClose, false, false); }
+            if (Settings.promptStop) form.addBool(stopField, true);
+            if (Settings.promptTransition) form.addNumber(transition, 0);
+            if (Settings.promptListName) form.addString(CPLLCSDKPlatformExtension.listNameField, CPLLCSDKPlatformExtension.listNameField, string.Empty, device.Name, false, false);
             addAttributes?.Invoke();
-            CPLLCIO.fillIn(nd.Args.Definition.Items);
-            owner.ConfigurationController = nd.ConfigurationController = new DelegateDataDrivenConfigurationController(nd.Args, apply, null, null);
+            CPLLCIO.fillIn(form.Args.Definition.Items);
+            owner.ConfigurationController = form.ConfigurationController = new DelegateDataDrivenConfigurationController(form.Args, apply, null, null);
         }
 
         public virtual void establishProperties()
@@ -90,11 +90,11 @@ namespace SOLNOTEC.SDK
         {
             if (Settings.promptIcons)
             {
-                Settings.iconOpen = nd.getString(iconOpen);
-                Settings.iconClose = nd.getString(iconClose);
+                Settings.iconOpen = form.getString(iconOpen);
+                Settings.iconClose = form.getString(iconClose);
             }
-            if (Settings.promptFeedback) Settings.defFeedback = nd.getBool(feedback);
-            if (Settings.promptTileOnly) Settings.defTileOnly = nd.getBool(tileOnly);
+            if (Settings.promptFeedback) Settings.defFeedback = form.getBool(feedback);
+            if (Settings.promptTileOnly) Settings.defTileOnly = form.getBool(tileOnly);
         }
 
         public virtual void establishActions()
@@ -102,7 +102,7 @@ namespace SOLNOTEC.SDK
             if (!Settings.hasActions) return;
             if (Settings.hasOpen) owner.CommandHandlers[Settings.textOpen] = a => open();
             if (Settings.hasClose) owner.CommandHandlers[Settings.textClose] = a => close();
-            if (Settings.promptStop && nd.getBool(stopField) && Settings.textStop != null) owner.CommandHandlers[Settings.textStop] = a => stop();
+            if (Settings.promptStop && form.getBool(stopField) && Settings.textStop != null) owner.CommandHandlers[Settings.textStop] = a => stop();
         }
 
         public virtual void establishEvents()
@@ -174,7 +174,7 @@ namespace SOLNOTEC.SDK
         /// <summary>Seconds after which the defAuto action runs; 0 for never.</summary>
         protected int autoSeconds()
         {
-            return nd.getInt(SOLNOTECNodeS.actAutoM) * 60 + nd.getInt(SOLNOTECNodeS.actAutoS);
+            return form.getInt(SOLNOTECNodeS.actAutoM) * 60 + form.getInt(SOLNOTECNodeS.actAutoS);
         }
 
         private void armAuto(bool nowOpen)

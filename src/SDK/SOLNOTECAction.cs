@@ -23,7 +23,7 @@ namespace SOLNOTEC.SDK
         }
 
         /// <summary>Creates the action and offers it on the paired device, in place of one of that name.</summary>
-        public static SOLNOTECAction SQ(CPLLCSDKPlatformExtension owner, string name, string caption)
+        public static SOLNOTECAction Add(CPLLCSDKPlatformExtension owner, string name, string caption)
         {
             var action = new SOLNOTECAction(name, caption);
             owner.CommandHandlers[name] = a => action.onExecuted?.Invoke(name, a);

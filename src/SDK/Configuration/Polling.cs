@@ -5,9 +5,9 @@ using SOLNOTEC.SDK.Platform;
 namespace SOLNOTEC.SDK.Configuration
 {
     /// <summary>
-    /// The "as light" view of a relay (the paired files also name it q). A platform whose relays may
-    /// be shown as lights (owner.fgc()) gives its relay entities one: the installer's option
-    /// (SOLNOTECNodeS.stateId) arrives through ir, and while it is on, every Update polls the relay's
+    /// The "as light" view of a relay. A platform whose relays may
+    /// be shown as lights (owner.relaysAsLights()) gives its relay entities one: the installer's option
+    /// (SOLNOTECNodeS.stateId) arrives through setAsLight, and while it is on, every Update polls the relay's
     /// on state into the entity's light property.
     /// </summary>
     public class Polling : IDisposable
@@ -28,7 +28,7 @@ namespace SOLNOTEC.SDK.Configuration
         }
 
         /// <summary>Takes the entity's console and exception handlers.</summary>
-        public void iq(Action<string> console, Action<string, Exception> exception)
+        public void Link(Action<string> console, Action<string, Exception> exception)
         {
             onConsole = console;
             onException = exception;
@@ -36,18 +36,18 @@ namespace SOLNOTEC.SDK.Configuration
         }
 
         /// <summary>The installer's "as light" option: shows or drops the light view.</summary>
-        public void ir(bool value)
+        public void setAsLight(bool value)
         {
             onConsole?.Invoke($"{device.Name} asLight {value}");
             asLight = value;
             owner.SetPropertyValue(SOLNOTECNodeS.stateId, value);
             if (!value)
                 owner.PropertyValues.Remove(lightOn);
-            eho();
+            update();
         }
 
         /// <summary>Shows the relay's on state on the light view, while there is one.</summary>
-        public void eho()
+        public void update()
         {
             if (!asLight)
                 return;

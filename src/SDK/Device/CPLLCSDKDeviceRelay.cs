@@ -36,7 +36,7 @@ namespace SOLNOTEC.SDK.Device
             base.establishActions();
             if (Settings.eatClick)
                 owner.CommandHandlers[click] = a => onConsole?.Invoke($"{relay.Name} click eaten");
-            else if (Settings.hasActions && Settings.promptClick && nd.getBool(click))
+            else if (Settings.hasActions && Settings.promptClick && form.getBool(click))
                 owner.CommandHandlers[click] = a => { if (relay.isOn) open(); else close(); };
         }
     }

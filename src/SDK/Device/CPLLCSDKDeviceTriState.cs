@@ -35,7 +35,7 @@ namespace SOLNOTEC.SDK.Device
         {
             if (Settings.hasOpen) owner.CommandHandlers[Settings.textOpen] = a => open();
             if (Settings.hasClose) owner.CommandHandlers[Settings.textClose] = a => close();
-            if (Settings.promptStop && nd.getBool(stopField)) owner.CommandHandlers[Settings.textStop] = a => stop();
+            if (Settings.promptStop && form.getBool(stopField)) owner.CommandHandlers[Settings.textStop] = a => stop();
         }
 
         public override void updateUI()

@@ -1,6 +1,6 @@
 /*
  * Presents a relay device as an outlet with open and close states. The constructor fills the
- * display and prompt settings and builds the SDK relay. When owner.fgc() is true, it also hooks
+ * display and prompt settings and builds the SDK relay. When owner.relaysAsLights() is true, it also hooks
  * addLightAttributes and creates a Polling helper. After a configuration pass that leaves eDict
  * empty, the relay is set up and pushed once, and the helper receives the stateId value if one
  * arrived. Update, Link and dispose all drive the relay and, when present, the helper.
@@ -19,7 +19,7 @@ namespace SOLNOTEC.SDK.Platform
     {
         private SOLNOTECRelayDevice _relayDevice;
         /// <summary>
-        /// Non-null only when owner.fgc() returned true during construction; every use checks for
+        /// Non-null only when owner.relaysAsLights() returned true during construction; every use checks for
         /// null.
         /// </summary>
         private Polling _polling;
@@ -74,12 +74,12 @@ namespace SOLNOTEC.SDK.Platform
             sdkRelay(new CPLLCSDKDeviceRelay(Base, relayDevice()));
             // The hook is assigned before establishAttributes runs, so it is in place for that
             // call.
-            if (owner.fgc())
+            if (owner.relaysAsLights())
                 sdkRelay().addAttributes = addLightAttributes;
             sdkRelay().establishAttributes(ApplyConfigurationItems);
             sdkRelay().establishProperties();
             // Built from this extension and the same device the SDK relay wraps.
-            if (owner.fgc())
+            if (owner.relaysAsLights())
                 _polling = new Polling(this, device);
         }
         private SOLNOTECRelayDevice relayDevice() { return _relayDevice; }
@@ -109,7 +109,7 @@ namespace SOLNOTEC.SDK.Platform
             sdkRelay().Link();
             // The helper receives the same console and exception handlers as the relay.
             if (_polling != null)
-                _polling.iq(toConsole, onException);
+                _polling.Link(toConsole, onException);
         }
 
         protected override ConfigurationItemErrors ApplyConfigurationItems(DataDrivenConfigurationController.ApplyConfigurationAction action, string stepId, IDictionary<string, DriverEntityValue?> values)
@@ -135,8 +135,8 @@ namespace SOLNOTEC.SDK.Platform
                     relayDevice().pollingUpdate();
                 // The helper is called only when it exists and stateId was received in this pass;
                 // the flag is read only after that check.
-                if (_polling != null && nd.wasReceived(SOLNOTECNodeS.stateId))
-                    _polling.ir(nd.getBool(SOLNOTECNodeS.stateId));
+                if (_polling != null && form.wasReceived(SOLNOTECNodeS.stateId))
+                    _polling.setAsLight(form.getBool(SOLNOTECNodeS.stateId));
             }
             return handleApplyConfigurationItemsReturn();
         }
@@ -144,8 +144,8 @@ namespace SOLNOTEC.SDK.Platform
         public override void Update()
         {
             sdkRelay().update();
-            // The helper is skipped when owner.fgc() was false at construction.
-            _polling?.eho();
+            // The helper is skipped when owner.relaysAsLights() was false at construction.
+            _polling?.update();
         }
 
         public override void onInitialize()
@@ -166,8 +166,8 @@ namespace SOLNOTEC.SDK.Platform
 
         private void addLightAttributes()
         {
-            // Used as the addAttributes hook only when owner.fgc() is true.
-            nd.addAsLight(false);
+            // Used as the addAttributes hook only when owner.relaysAsLights() is true.
+            form.addAsLight(false);
         }
     }
 }

@@ -195,7 +195,7 @@ namespace SOLNOTEC.SDK.Platform
                 return;
             if (cover.hasFavorite)
             {
-                var actFav            =  SOLNOTECAction.SQ(this, SOLNOTECNodeS.favAct, "Favorite");
+                var actFav            =  SOLNOTECAction.Add(this, SOLNOTECNodeS.favAct, "Favorite");
                 // The lambda captures this cover; after updateDevice it keeps calling the old
                 // object until the next completed pass rebuilds the action.
                 actFav.onExecuted     =  (name, config) => cover.executeFavorite();
@@ -203,7 +203,7 @@ namespace SOLNOTEC.SDK.Platform
 
             if (cover.hasSaveFavorite)
             {
-                var actSetFav         =  SOLNOTECAction.SQ(this, SOLNOTECNodeS.saveAct, "Save");
+                var actSetFav         =  SOLNOTECAction.Add(this, SOLNOTECNodeS.saveAct, "Save");
                 actSetFav.onExecuted  =  (name, config) => cover.saveFavorite();
             }
         }

@@ -1,6 +1,6 @@
 /*
  * Presents a relay accessory as a switch entity backed by a CPLLCSDKDeviceRelay, optionally
- * alongside a pairedController of type q (Polling). Link and Update act on the SDK device first and then,
+ * alongside a pairedController of type Polling. Link and Update act on the SDK device first and then,
  * only when pairedController is set, on the controller. A configuration pass that leaves eDict
  * empty also refreshes state, starts a polling update when the device has polling, and passes one
  * received boolean to the controller.
@@ -61,7 +61,7 @@ namespace SOLNOTEC.SDK.Platform
       // Without a paired controller, Link ends once the SDK device is linked.
       if (this.pairedController == null)
         return;
-      this.pairedController.iq(this.toConsole, new Action<string, Exception>(this.onException));
+      this.pairedController.Link(this.toConsole, new Action<string, Exception>(this.onException));
     }
 
     protected override ConfigurationItemErrors ApplyConfigurationItems(
@@ -86,10 +86,10 @@ namespace SOLNOTEC.SDK.Platform
         onEnd();
         if (GetDevice().hasPolling)
           GetDevice().pollingUpdate();
-        // The controller gets a value only when it is set and the check on nd for that key passes.
+        // The controller gets a value only when it is set and the form's check for that key passes.
         // The boolean passed on is read for the same key.
-        if (this.pairedController != null && nd.wasReceived(ab.jt(-653464605)))
-          this.pairedController.ir(nd.getBool(ab.jt(-653464605)));
+        if (this.pairedController != null && form.wasReceived(ab.jt(-653464605)))
+          this.pairedController.setAsLight(form.getBool(ab.jt(-653464605)));
       }
       return this.handleApplyConfigurationItemsReturn();
     }
@@ -99,7 +99,7 @@ namespace SOLNOTEC.SDK.Platform
       this.GetSdkDevice().update();
       // The null-conditional means that switches without a paired controller refresh only the SDK
       // device.
-      this.pairedController?.eho();
+      this.pairedController?.update();
     }
 
     public override void onInitialize() => this.GetSdkDevice().updateUIInitialize();
@@ -156,13 +156,13 @@ namespace SOLNOTEC.SDK.Platform
       this.Settings.hasActions = true;
       this.Settings.hasEvents = true;
       this.SetSdkDevice(new CPLLCSDKDeviceRelay(this.Base, this.GetDevice()));
-      // As in the outlet: the "as light" option and the paired controller only when owner.fgc();
+      // As in the outlet: the "as light" option and the paired controller only when owner.relaysAsLights();
       // the option is offered under the id that ApplyConfigurationItems reads.
-      if (owner.fgc())
-        this.GetSdkDevice().addAttributes = () => nd.addBool(ab.jt(-653464605), false);
+      if (owner.relaysAsLights())
+        this.GetSdkDevice().addAttributes = () => form.addBool(ab.jt(-653464605), false);
       this.GetSdkDevice().establishAttributes(new DelegateDataDrivenConfigurationController.ApplyConfigurationItemValuesFunc(this.ApplyConfigurationItems));
       this.GetSdkDevice().establishProperties();
-      if (owner.fgc())
+      if (owner.relaysAsLights())
         this.pairedController = new Polling(this, device);
     }
 

@@ -26,7 +26,7 @@ namespace SOLNOTEC.SDK.Platform
 
         public Action<string> onConsole;
 
-        protected readonly CPLLCSDKForm fe = new CPLLCSDKForm();
+        protected readonly CPLLCSDKForm form = new CPLLCSDKForm();
         protected readonly DriverControllerCreationArgs _argsSettings;
         protected readonly DriverImplementationResources _dp;
         protected readonly SOLNOTECBaseDevice _config;
@@ -57,7 +57,7 @@ namespace SOLNOTEC.SDK.Platform
         public Action<string> toConsole { get { return onConsole; } }
 
         /// <summary>The temperature scale the installer chose: "F" or "C".</summary>
-        public string tempScale { get { return fe.getTempScale(); } }
+        public string tempScale { get { return form.getTempScale(); } }
 
         /// <summary>True when paired devices offer a list name.</summary>
         public bool promptLists { get; set; }
@@ -66,25 +66,25 @@ namespace SOLNOTEC.SDK.Platform
         public bool useNativeFans { get; set; }
 
         /// <summary>True when the platform's relays may also be shown as lights (the "as light" option and Polling).</summary>
-        public virtual bool fgc() { return false; }
+        public virtual bool relaysAsLights() { return false; }
 
         #region CONFIGURATION
         protected virtual ConfigurationItemErrors ApplyConfigurationItems(DataDrivenConfigurationController.ApplyConfigurationAction action, string stepId, IDictionary<string, DriverEntityValue?> values)
         {
             onConsole?.Invoke($"{_name}.base.ApplyConfigurationItems({action},{stepId})");
-            fe.apply(values);
+            form.apply(values);
             return handleApplyConfigurationItemsReturn();
         }
 
-        public IDictionary<string, string> currentErrors() { return fe.errors; }
+        public IDictionary<string, string> currentErrors() { return form.errors; }
 
         /// <summary>Always an object, empty when the pass is valid.</summary>
-        public ConfigurationItemErrors handleApplyConfigurationItemsReturn() { return new ConfigurationItemErrors(fe.errors); }
+        public ConfigurationItemErrors handleApplyConfigurationItemsReturn() { return new ConfigurationItemErrors(form.errors); }
 
         public void invalidIPAddress()
         {
             onConsole?.Invoke($"{_name}.invalidIPAddress");
-            fe.invalid(ipAddresses);
+            form.invalid(ipAddresses);
         }
         #endregion
 

@@ -26,7 +26,7 @@ namespace SOLNOTEC.SDK.Platform
         protected string _name = string.Empty;
 
         /// <summary>The configuration form of this device and the values applied to it.</summary>
-        public readonly CPLLCSDKForm nd = new CPLLCSDKForm();
+        public readonly CPLLCSDKForm form = new CPLLCSDKForm();
 
         protected CPLLCSDKPlatformExtension(CPLLCSDKPlatform owner, string id) : base(id)
         {
@@ -50,7 +50,7 @@ namespace SOLNOTEC.SDK.Platform
         public bool isLicensed { get { return false; } }
 
         /// <summary>The errors of the last configuration pass; empty when it completed.</summary>
-        public Dictionary<string, string> eDict { get { return nd.errors; } }
+        public Dictionary<string, string> eDict { get { return form.errors; } }
 
         /// <summary>The console: each line goes to the owner's console while debugging.</summary>
         public Action<string> toConsole { get { return onConsole; } }
@@ -91,9 +91,9 @@ namespace SOLNOTEC.SDK.Platform
         /// <summary>Takes the values of a pass into the form; eDict holds what it refused.</summary>
         protected virtual ConfigurationItemErrors ApplyConfigurationItems(DataDrivenConfigurationController.ApplyConfigurationAction action, string stepId, IDictionary<string, DriverEntityValue?> values)
         {
-            nd.apply(values);
-            if (Settings.promptListName && nd.wasReceived(listNameField))
-                Settings.listName = nd.getString(listNameField);
+            form.apply(values);
+            if (Settings.promptListName && form.wasReceived(listNameField))
+                Settings.listName = form.getString(listNameField);
             return handleApplyConfigurationItemsReturn();
         }
 

@@ -82,27 +82,27 @@ namespace SOLNOTEC.SDK.DaikinOne.Platform
             cio = new CPLLCIO(_dp, _argsSettings);
             if (_is_hybrid)
             {
-                fe.onConsole = toConsole;
+                form.onConsole = toConsole;
             }
 
-            fe.onException = onException;
+            form.onException = onException;
 
-            fe.addStep("notImplemented");
-            fe.addLM(config.URL);
+            form.addStep("notImplemented");
+            form.addLM(config.URL);
             // IM.DaikinOne.com doesnt currently offer a way to sign in.
-            fe.addString("ipAddresses", "ipAddresses", "placeholder", string.Empty, false, false);
-            fe.errorsOn(IM.DaikinOne.DEVICE_UNSUPPORTED, "ipAddresses");
-            fe.addPollingSeconds();
-            fe.addTempScale();
+            form.addString("ipAddresses", "ipAddresses", "placeholder", string.Empty, false, false);
+            form.errorsOn(IM.DaikinOne.DEVICE_UNSUPPORTED, "ipAddresses");
+            form.addPollingSeconds();
+            form.addTempScale();
 
-            CPLLCIO.fillIn(fe.Args.Definition.Items);
+            CPLLCIO.fillIn(form.Args.Definition.Items);
 
             ConfigurationController = new DelegateDataDrivenConfigurationController(
-                fe.Args,
+                form.Args,
                 this.ApplyConfigurationItems,
                 null, null);
 
-            fe.ConfigurationController = ConfigurationController;
+            form.ConfigurationController = ConfigurationController;
         }
         private void configureAdditionalDevices()
         {
@@ -145,7 +145,7 @@ namespace SOLNOTEC.SDK.DaikinOne.Platform
                 if (canDetermineAvailableExtraDevice)
                 {
                     // extract IP Address from action so we have validation
-                    string userIPAddress = fe.getString("ipAddresses").Trim();
+                    string userIPAddress = form.getString("ipAddresses").Trim();
                     var ips = parseCommaSeparatedIPs(userIPAddress);
                     if(ips.Any(s=>!System.Text.RegularExpressions.Regex.IsMatch(s, CPLLCSDKDevice.SOLNOTECRegExIP)))
                     {
@@ -153,7 +153,7 @@ namespace SOLNOTEC.SDK.DaikinOne.Platform
                         return handleApplyConfigurationItemsReturn();
                     }
                     // no way to determine this just looking at the config result
-                    int pollingSeconds = fe.getPollingSeconds();
+                    int pollingSeconds = form.getPollingSeconds();
 
                     // avoid too many logins
                     string ipp = $"{userIPAddress}-{pollingSeconds}";
