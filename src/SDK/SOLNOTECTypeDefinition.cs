@@ -166,8 +166,7 @@ namespace SOLNOTEC.SDK
             {
                 var drv = SOLNOTECEntityConvert.camelCase(sourceValue);
                 var caption = new DriverEntityLocalizedString(sourceValue);
-                DriverEntityAvailableValue drvValue = new DriverEntityAvailableValue(drv, caption);
-                _availableValues.Add(drvValue);
+                _availableValues.Add(new DriverEntityAvailableValue(drv, caption));
             }
         }
 
@@ -266,11 +265,10 @@ namespace SOLNOTEC.SDK
 
             // could also specify a custom one for the EntityModel based on the PropertyType of T?
             PropertyTypes propertyType = SOLNOTECGetType.getPropertyType<T>();
-            DriverEntityValueType valueType = default(DriverEntityValueType);
             CPLLCSDKEntityTypeInstance newType = new CPLLCSDKEntityTypeInstance(
                 new DriverEntityTypeDefinition(
                     SOLNOTECGetType.getDriverEntityValueType<T>(SOLNOTEC(), propertyType),
-                    valueType,
+                    default(DriverEntityValueType),
                     null,
                     null,
                     null,

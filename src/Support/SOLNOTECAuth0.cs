@@ -253,7 +253,7 @@ namespace SOLNOTEC.Support
         string proof(string method, string target, string nonce)
         {
             onConsole?.Invoke("SOLNOTECAuth0.proof " + method + " " + target + " nonce:" + nonce);
-            long issued = (long)(DateTime.UtcNow - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalSeconds;
+            long issued = (long)(DateTime.UtcNow - DateTime.UnixEpoch).TotalSeconds;
             string header = "{\"alg\":\"ES256\",\"typ\":\"dpop+jwt\",\"jwk\":" + publicJwk() + "}";
             string payload = String.Format("{{\"jti\":\"{0}\",\"htm\":\"{1}\",\"htu\":\"{2}\",\"iat\":{3}", Guid.NewGuid(), method, target, issued) + (nonce.Length > 0 ? ",\"nonce\":\"" + nonce + "\"" : String.Empty) + "}";
             string signingInput = CPLLCP256.base64Url(Encoding.UTF8.GetBytes(header)) + "." + CPLLCP256.base64Url(Encoding.UTF8.GetBytes(payload));

@@ -231,7 +231,7 @@ namespace SOLNOTEC.Support
             tokenClaims = claims(token.Length > 0 ? token : access);
             long value = (long?)tokenClaims["exp"] ?? 0;
             int seconds = (int?)result["expires_in"] ?? (int?)result["expires_in_seconds"] ?? 3600;
-            expires = value > 0 ? new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc).AddSeconds(value - 60) : DateTime.UtcNow.AddSeconds(Math.Max(60, seconds - 60));
+            expires = value > 0 ? DateTime.UnixEpoch.AddSeconds(value - 60) : DateTime.UtcNow.AddSeconds(Math.Max(60, seconds - 60));
             tokenLifetime = Math.Max(0, (expires - DateTime.UtcNow).TotalSeconds);
             String refresh = (String)result["refresh_token"] ?? string.Empty;
             if (refresh.Length > 0) refreshToken = refresh;

@@ -309,7 +309,7 @@ namespace SOLNOTEC.Support
                     string pValue = (pContent["Expiration"])?.ToString() ?? String.Empty;
 
                     if (Double.TryParse(pValue, NumberStyles.Float, CultureInfo.InvariantCulture, out pExpires) && pExpires > 0)
-                        mKeys.Expires = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc).AddSeconds(pExpires);
+                        mKeys.Expires = DateTime.UnixEpoch.AddSeconds(pExpires);
 
                     return mKeys;
                 }

@@ -226,7 +226,7 @@ namespace SOLNOTEC.Support {
 
         private void reschedule()
         {
-            onConsole?.Invoke("JxP_reschedule() failures=" + failures);
+            onConsole?.Invoke("reschedule() failures=" + failures);
 
             if (!started)
                 return;
@@ -236,13 +236,13 @@ namespace SOLNOTEC.Support {
             if (seconds == currentSeconds)
                 return;
 
-            onConsole?.Invoke("JxP_reschedule() seconds=" + seconds);
+            onConsole?.Invoke("reschedule() seconds=" + seconds);
             apply(seconds);
         }
 
         private int backoffSeconds()
         {
-            onConsole?.Invoke("JxT_seconds()");
+            onConsole?.Invoke("seconds()");
 
             var backoffDisabled = baseSeconds <= 0;
 
@@ -262,7 +262,7 @@ namespace SOLNOTEC.Support {
 
         private int apply(int seconds)
         {
-            onConsole?.Invoke("JxL_apply(" + seconds + ")");
+            onConsole?.Invoke("apply(" + seconds + ")");
             cancel();
             currentSeconds = seconds;
 
@@ -317,10 +317,7 @@ namespace SOLNOTEC.Support {
                     }
                 }
 
-                var handler = onConsole;
-
-                if (handler != null)
-                    handler("JxH_requestTimedoutAsync(" + forced + ")");
+                onConsole?.Invoke("requestTimedoutAsync(" + forced + ")");
                 return;
             }
 
@@ -340,7 +337,7 @@ namespace SOLNOTEC.Support {
                 return;
             }
 
-            onConsole?.Invoke("JxH_requestTimedoutAsync() queue is full over the next timeout interval.");
+            onConsole?.Invoke("requestTimedoutAsync() queue is full over the next timeout interval.");
             Volatile.Write(ref requested, 0);
 
             if (Interlocked.Exchange(ref reported, 0) == 1)
@@ -357,18 +354,13 @@ namespace SOLNOTEC.Support {
                 if (!started)
                     return;
 
-                onConsole?.Invoke("JxG_runTimedout() invoking onTimedout();");
+                onConsole?.Invoke("runTimedout() invoking onTimedout();");
 
-                var handler = onTimedout;
-                if (handler != null)
-                    handler();
+                onTimedout?.Invoke();
             }
             catch (Exception exception)
             {
-                var handler = onException;
-
-                if (handler != null)
-                    handler("JxG_runTimedout", exception);
+                onException?.Invoke("runTimedout", exception);
             }
             finally
             {

@@ -191,7 +191,7 @@ namespace SOLNOTEC.Support {
             if (active.Count == 0)
             {
                 timer.Change(Timeout.Infinite, Timeout.Infinite);
-                onConsole?.Invoke("JxY_arm() no future events");
+                onConsole?.Invoke("arm() no future events");
                 return;
             }
 
@@ -209,8 +209,8 @@ namespace SOLNOTEC.Support {
         {
             try
             {
-                var events = null as List<SOLNOTECScheduleEvent>;
-                var missedEvents = null as List<SOLNOTECScheduleEvent>;
+                List<SOLNOTECScheduleEvent> events = null;
+                List<SOLNOTECScheduleEvent> missedEvents = null;
                 var driftDelta = TimeSpan.Zero;
                 int startedEpoch;
 
@@ -312,7 +312,7 @@ namespace SOLNOTEC.Support {
             catch (Exception exception)
             {
                 if (onException != null)
-                    onException("SOLNOTECScheduler.JxU_callback", exception);
+                    onException("SOLNOTECScheduler.callback", exception);
             }
         }
 

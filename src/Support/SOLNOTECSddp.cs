@@ -25,8 +25,7 @@ namespace SOLNOTEC.Support {
 
             try
             {
-                var random = new System.Random();
-                var localPort = random.Next(49152, 65000);
+                var localPort = new Random().Next(49152, 65000);
                 var request = "SDDP M-SEARCH * HTTP/1.1\r\nHost: " + GetLocalLanIp() + ":" + localPort + "\r\n\r\n";
                 var discovery = new IPEndPoint(IPAddress.Parse(group), port);
 
@@ -43,10 +42,7 @@ namespace SOLNOTEC.Support {
                     {
                         onConsole?.Invoke(message);
 
-                        var handler = onException;
-
-                        if (handler != null)
-                            handler(message, exception);
+                        onException?.Invoke(message, exception);
                     };
 
                     udp.onDataString = delegate (IPEndPoint endpoint, string payload)
@@ -64,10 +60,7 @@ namespace SOLNOTEC.Support {
                             devices.Add(device);
                         }
 
-                        var handler = onFound;
-
-                        if (handler != null)
-                            handler(device);
+                        onFound?.Invoke(device);
                     };
 
                     udp.Start();

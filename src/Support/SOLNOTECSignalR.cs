@@ -58,7 +58,7 @@ namespace SOLNOTEC.Support {
             lock (gate)
             {
                 setExpires(expSeconds > 0 ?
-                    new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc).AddSeconds(expSeconds)
+                    DateTime.UnixEpoch.AddSeconds(expSeconds)
                     : DateTime.UtcNow.AddMinutes(55));
 
                 ready = false;
@@ -125,9 +125,9 @@ namespace SOLNOTEC.Support {
 
         private void openedAsync(CPLLCWS ws)
         {
-            onConsole?.Invoke("JxE_openedAsync()");
-            var keepAlive = null as SOLNOTECTimer;
-            var interval = null as SOLNOTECTimer;
+            onConsole?.Invoke("openedAsync()");
+            SOLNOTECTimer keepAlive = null;
+            SOLNOTECTimer interval = null;
 
             if (silentSeconds > 0)
             {
@@ -158,7 +158,7 @@ namespace SOLNOTEC.Support {
 
         private void intervalElapsed(CPLLCWS ws)
         {
-            onConsole?.Invoke("JxH_intervalElapsed()");
+            onConsole?.Invoke("intervalElapsed()");
             DateTime messageReceived;
 
             lock (gate)
@@ -168,7 +168,7 @@ namespace SOLNOTEC.Support {
 
             var seconds = (DateTime.UtcNow - messageReceived).TotalSeconds;
 
-            onConsole?.Invoke("JxH_intervalElapsed(" + seconds + " seconds)");
+            onConsole?.Invoke("intervalElapsed(" + seconds + " seconds)");
 
             if (seconds > Math.Max(silentSeconds, 10))
                 restart(ws, "silence " + seconds);
@@ -183,13 +183,13 @@ namespace SOLNOTEC.Support {
             }
             catch (Exception exception)
             {
-                onException?.Invoke("SOLNOTECSignalR.JxB_send", exception);
+                onException?.Invoke("SOLNOTECSignalR.send", exception);
             }
         }
 
         private void closedAsync(CPLLCWS ws, string reason)
         {
-            onConsole?.Invoke("JxG_closedAsync(" + reason + ")");
+            onConsole?.Invoke("closedAsync(" + reason + ")");
             bool isConnected;
 
             lock (gate)
@@ -205,7 +205,7 @@ namespace SOLNOTEC.Support {
 
         private void restart(CPLLCWS ws, string reason)
         {
-            onConsole?.Invoke("JxI_restart(" + reason + ")");
+            onConsole?.Invoke("restart(" + reason + ")");
 
             lock (gate)
             {
@@ -223,13 +223,13 @@ namespace SOLNOTEC.Support {
             }
             catch (Exception exception)
             {
-                onException?.Invoke("SOLNOTECSignalR.JxI_restart", exception);
+                onException?.Invoke("SOLNOTECSignalR.restart", exception);
             }
         }
 
         private void closed(CPLLCWS ws, string reason)
         {
-            onConsole?.Invoke("JxJ_closed(" + reason + ")");
+            onConsole?.Invoke("closed(" + reason + ")");
             SOLNOTECTimer keepAlive;
 
             lock (gate)
@@ -280,7 +280,7 @@ namespace SOLNOTEC.Support {
                     wasReady = ready;
                 }
 
-                var message = null as JObject;
+                JObject message = null;
 
                 try
                 {
@@ -288,7 +288,7 @@ namespace SOLNOTEC.Support {
                 }
                 catch (Exception)
                 {
-                    onConsole?.Invoke("SOLNOTECSignalR.JxK_arrived() bad message: '" + record + "'");
+                    onConsole?.Invoke("SOLNOTECSignalR.arrived() bad message: '" + record + "'");
                     continue;
                 }
 
@@ -298,7 +298,7 @@ namespace SOLNOTEC.Support {
 
                     if (!string.IsNullOrEmpty(error))
                     {
-                        onConsole?.Invoke("SOLNOTECSignalR.JxK_arrived() error: " + error);
+                        onConsole?.Invoke("SOLNOTECSignalR.arrived() error: " + error);
                         restart(ws, "handshake " + error);
                         break;
                     }

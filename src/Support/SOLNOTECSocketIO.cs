@@ -132,7 +132,7 @@ namespace SOLNOTEC.Support
         JArray data = new JArray { name };
         if (args != null)
           foreach (object argument in args)
-            data.Add(argument == null ? (JToken) new JValue((object) null) : JToken.FromObject(argument));
+            data.Add(argument == null ? new JValue((object) null) : JToken.FromObject(argument));
         originalWebsocket.Send("42" + data.ToString(Formatting.None));
         return true;
       }

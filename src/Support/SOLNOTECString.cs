@@ -12,7 +12,7 @@ namespace SOLNOTEC.Support
     public static TimeSpan? toDateTime(string input)
     {
       if (string.IsNullOrWhiteSpace(input)) return null;
-      return TimeSpan.TryParse(input.Trim(), CultureInfo.InvariantCulture, out TimeSpan result) ? result : (TimeSpan?) null;
+      return TimeSpan.TryParse(input.Trim(), CultureInfo.InvariantCulture, out TimeSpan result) ? result : null;
     }
 
     /// <summary>Decode \xHH escapes; null if an escape is malformed.</summary>

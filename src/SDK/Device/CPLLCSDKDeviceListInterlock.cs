@@ -25,16 +25,14 @@ namespace SOLNOTEC.SDK.Device
         {
             get 
             {
-                CPLLCSDKExtensionUIListInterlock v_result = _list as CPLLCSDKExtensionUIListInterlock;
-                return v_result?.Current ?? string.Empty;
+                return (_list as CPLLCSDKExtensionUIListInterlock)?.Current ?? string.Empty;
             }
         }
 
         public void setMode(string mode)
         {
             onConsole?.Invoke(SOLNOTECDefine.DEVICE_DEFINE_043 + getDevice().Name + SOLNOTECDefine.DEVICE_DEFINE_050 + mode);
-            CPLLCSDKExtensionUIListInterlock v_list = _list as CPLLCSDKExtensionUIListInterlock;
-            v_list?.setMode(mode);
+            (_list as CPLLCSDKExtensionUIListInterlock)?.setMode(mode);
         }
     }
 }

@@ -44,10 +44,10 @@ namespace SOLNOTEC.SDK.Platform
     /// </summary>
     public override void Link()
     {
-      onConsole?.Invoke(string.Format(ab.jt(-653506452), (object) ab.jt(-653397501), (object) GetDevice().Name, (object) this.isTesting));
+      onConsole?.Invoke(string.Format(ab.jt(-653506452), ab.jt(-653397501), GetDevice().Name, this.isTesting));
       this._name = GetDevice().Name;
       this.GetSdkDevice().onConsole = this.toConsole;
-      this.GetSdkDevice().onException = new Action<string, Exception>(this.onException);
+      this.GetSdkDevice().onException = this.onException;
       this.GetSdkDevice().Link();
     }
 
@@ -56,11 +56,11 @@ namespace SOLNOTEC.SDK.Platform
       string stepId,
       IDictionary<string, DriverEntityValue?> values)
     {
-      onConsole?.Invoke(string.Format(ab.jt(-653394345), (object) ab.jt(-653397501), (object) GetDevice().Name, (object) action, (object) stepId));
+      onConsole?.Invoke(string.Format(ab.jt(-653394345), ab.jt(-653397501), GetDevice().Name, action, stepId));
       // One fixed step id returns null at once, which skips both the base apply and the
       // finalization below.
       if (stepId == ab.jt(-653467410))
-        return (ConfigurationItemErrors) null;
+        return null;
       base.ApplyConfigurationItems(action, stepId, values);
       // Finalization runs only when the base apply leaves eDict empty. Attributes are retrieved
       // first so that actions, events and initialization are built from them, and the
@@ -89,11 +89,11 @@ namespace SOLNOTEC.SDK.Platform
       bool testing = false)
       : base(owner, device.ID)
     {
-      this.Device = (SOLNOTECBaseDevice) device;
+      this.Device = device;
       this.SetDevice(device);
-      this.Base = (CPLLCSDKPlatformExtension) this;
+      this.Base = this;
       this.Entity = this.Base;
-      this.disposeWrapper = new Action(this.DisposeSdkDevice);
+      this.disposeWrapper = this.DisposeSdkDevice;
       this._module = ab.jt(-653397501);
       this.isTesting = testing;
       this.Settings.isTesting = testing;
@@ -125,18 +125,18 @@ namespace SOLNOTEC.SDK.Platform
       this.Settings.hasEvents = true;
       // The SDK device must be stored before the two establish calls, because both reach it
       // through GetSdkDevice and a null field would throw.
-      this.SetSdkDevice(new CPLLCSDKDeviceShower((CPLLCSDKPlatformExtension) this, this.GetDevice()));
-      this.GetSdkDevice().establishAttributes(new DelegateDataDrivenConfigurationController.ApplyConfigurationItemValuesFunc(this.ApplyConfigurationItems));
+      this.SetSdkDevice(new CPLLCSDKDeviceShower(this, this.GetDevice()));
+      this.GetSdkDevice().establishAttributes(this.ApplyConfigurationItems);
       this.GetSdkDevice().establishProperties();
     }
 
     private SOLNOTECShowerDevice GetDevice() => this.showerDevice;
 
-    private void SetDevice(SOLNOTECShowerDevice b) => this.showerDevice = b;
+    private void SetDevice(SOLNOTECShowerDevice value) => this.showerDevice = value;
 
     private CPLLCSDKDeviceShower GetSdkDevice() => this.sdkShower;
 
-    private void SetSdkDevice(CPLLCSDKDeviceShower b) => this.sdkShower = b;
+    private void SetSdkDevice(CPLLCSDKDeviceShower value) => this.sdkShower = value;
 
     /// <summary>
     /// Does nothing when no SDK device was ever stored.

@@ -41,12 +41,12 @@ namespace SOLNOTEC.SDK.Platform
 
     public override void Link()
     {
-      onConsole?.Invoke(string.Format(ab.jt(-653506452), (object) ab.jt(-653397393), (object) GetDevice().Name, (object) this.isTesting));
+      onConsole?.Invoke(string.Format(ab.jt(-653506452), ab.jt(-653397393), GetDevice().Name, this.isTesting));
       this._name = GetDevice().Name;
       // The hooks must be in place before the SDK device's Link runs, so that messages raised
       // during linking are routed.
       this.GetSdkDevice().onConsole = this.toConsole;
-      this.GetSdkDevice().onException = new Action<string, Exception>(this.onException);
+      this.GetSdkDevice().onException = this.onException;
       this.GetSdkDevice().Link();
     }
 
@@ -55,10 +55,10 @@ namespace SOLNOTEC.SDK.Platform
       string stepId,
       IDictionary<string, DriverEntityValue?> values)
     {
-      onConsole?.Invoke(string.Format(ab.jt(-653394345), (object) ab.jt(-653397393), (object) GetDevice().Name, (object) action, (object) stepId));
+      onConsole?.Invoke(string.Format(ab.jt(-653394345), ab.jt(-653397393), GetDevice().Name, action, stepId));
       // Returning null for that one step id means the base apply never runs for it.
       if (stepId == ab.jt(-653467410))
-        return (ConfigurationItemErrors) null;
+        return null;
       base.ApplyConfigurationItems(action, stepId, values);
       // Nothing is built while eDict still has entries after the base apply. The result of
       // handleApplyConfigurationItemsReturn is returned either way.
@@ -87,11 +87,11 @@ namespace SOLNOTEC.SDK.Platform
       bool testing = false)
       : base(owner, device.ID)
     {
-      this.Device = (SOLNOTECBaseDevice) device;
+      this.Device = device;
       this.SetDevice(device);
-      this.Base = (CPLLCSDKPlatformExtension) this;
+      this.Base = this;
       this.Entity = this.Base;
-      this.disposeWrapper = new Action(this.DisposeSdkDevice);
+      this.disposeWrapper = this.DisposeSdkDevice;
       this._module = ab.jt(-653397393);
       this.isTesting = testing;
       this.Settings.isTesting = testing;
@@ -121,18 +121,18 @@ namespace SOLNOTEC.SDK.Platform
       this.Settings.hasEvents = true;
       // Must come before establishAttributes, which reaches the SDK device through GetSdkDevice
       // and passes ApplyConfigurationItems as the configuration callback.
-      this.SetSdkDevice(new CPLLCSDKDeviceSnowMelt((CPLLCSDKPlatformExtension) this, this.GetDevice()));
-      this.GetSdkDevice().establishAttributes(new DelegateDataDrivenConfigurationController.ApplyConfigurationItemValuesFunc(this.ApplyConfigurationItems));
+      this.SetSdkDevice(new CPLLCSDKDeviceSnowMelt(this, this.GetDevice()));
+      this.GetSdkDevice().establishAttributes(this.ApplyConfigurationItems);
       this.GetSdkDevice().establishProperties();
     }
 
     private SOLNOTECSnowMeltDevice GetDevice() => this.snowMeltDevice;
 
-    private void SetDevice(SOLNOTECSnowMeltDevice b) => this.snowMeltDevice = b;
+    private void SetDevice(SOLNOTECSnowMeltDevice value) => this.snowMeltDevice = value;
 
     private CPLLCSDKDeviceSnowMelt GetSdkDevice() => this.sdkSnowMelt;
 
-    private void SetSdkDevice(CPLLCSDKDeviceSnowMelt b) => this.sdkSnowMelt = b;
+    private void SetSdkDevice(CPLLCSDKDeviceSnowMelt value) => this.sdkSnowMelt = value;
 
     private void DisposeSdkDevice() => this.GetSdkDevice()?.Dispose();
   }

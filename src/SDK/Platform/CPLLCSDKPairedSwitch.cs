@@ -27,18 +27,18 @@ namespace SOLNOTEC.SDK.Platform
 
     private SOLNOTECRelayDevice GetDevice() => this.relayDevice;
 
-    private void SetDevice(SOLNOTECRelayDevice b) => this.relayDevice = b;
+    private void SetDevice(SOLNOTECRelayDevice value) => this.relayDevice = value;
 
     private CPLLCSDKDeviceRelay GetSdkDevice() => this.sdkRelay;
 
-    private void SetSdkDevice(CPLLCSDKDeviceRelay b) => this.sdkRelay = b;
+    private void SetSdkDevice(CPLLCSDKDeviceRelay value) => this.sdkRelay = value;
 
     /// <summary>
     /// A read-only view of isPlainValue, which changes only through SetPlain.
     /// </summary>
     public bool isPlain => this.isPlainValue;
 
-    private void SetPlain(bool b) => this.isPlainValue = b;
+    private void SetPlain(bool value) => this.isPlainValue = value;
 
     public override string ToString()
     {
@@ -53,15 +53,15 @@ namespace SOLNOTEC.SDK.Platform
 
     public override void Link()
     {
-      onConsole?.Invoke(string.Format(ab.jt(-653506452), (object) ab.jt(-653397273), (object) GetDevice().Name, (object) this.isTesting));
+      onConsole?.Invoke(string.Format(ab.jt(-653506452), ab.jt(-653397273), GetDevice().Name, this.isTesting));
       this._name = GetDevice().Name;
       this.GetSdkDevice().onConsole = this.toConsole;
-      this.GetSdkDevice().onException = new Action<string, Exception>(this.onException);
+      this.GetSdkDevice().onException = this.onException;
       this.GetSdkDevice().Link();
       // Without a paired controller, Link ends once the SDK device is linked.
       if (this.pairedController == null)
         return;
-      this.pairedController.Link(this.toConsole, new Action<string, Exception>(this.onException));
+      this.pairedController.Link(this.toConsole, this.onException);
     }
 
     protected override ConfigurationItemErrors ApplyConfigurationItems(
@@ -69,9 +69,9 @@ namespace SOLNOTEC.SDK.Platform
       string stepId,
       IDictionary<string, DriverEntityValue?> values)
     {
-      onConsole?.Invoke(string.Format(ab.jt(-653394345), (object) ab.jt(-653397273), (object) GetDevice().Name, (object) action, (object) stepId));
+      onConsole?.Invoke(string.Format(ab.jt(-653394345), ab.jt(-653397273), GetDevice().Name, action, stepId));
       if (stepId == ab.jt(-653467410))
-        return (ConfigurationItemErrors) null;
+        return null;
       base.ApplyConfigurationItems(action, stepId, values);
       if (eDict.Count == 0)
       {
@@ -112,11 +112,11 @@ namespace SOLNOTEC.SDK.Platform
       bool testing = false)
       : base(owner, device.ID)
     {
-      this.Device = (SOLNOTECBaseDevice) device;
+      this.Device = device;
       this.SetDevice(device);
-      this.Base = (CPLLCSDKPlatformExtension) this;
+      this.Base = this;
       this.Entity = this.Base;
-      this.disposeWrapper = new Action(this.DisposeSdkDevice);
+      this.disposeWrapper = this.DisposeSdkDevice;
       this._module = ab.jt(-653397273);
       this.isTesting = testing;
       this.Settings.isTesting = testing;
@@ -160,7 +160,7 @@ namespace SOLNOTEC.SDK.Platform
       // the option is offered under the id that ApplyConfigurationItems reads.
       if (owner.relaysAsLights())
         this.GetSdkDevice().addAttributes = () => form.addBool(ab.jt(-653464605), false);
-      this.GetSdkDevice().establishAttributes(new DelegateDataDrivenConfigurationController.ApplyConfigurationItemValuesFunc(this.ApplyConfigurationItems));
+      this.GetSdkDevice().establishAttributes(this.ApplyConfigurationItems);
       this.GetSdkDevice().establishProperties();
       if (owner.relaysAsLights())
         this.pairedController = new Polling(this, device);

@@ -35,10 +35,10 @@ namespace SOLNOTEC.SDK.Platform
 
     public override void Link()
     {
-      onConsole?.Invoke(string.Format(ab.jt(-653506452), (object) ab.jt(-653397135), (object) GetDevice().Name, (object) this.isTesting));
+      onConsole?.Invoke(string.Format(ab.jt(-653506452), ab.jt(-653397135), GetDevice().Name, this.isTesting));
       this._name = GetDevice().Name;
       this.GetSdkDevice().onConsole = this.toConsole;
-      this.GetSdkDevice().onException = new Action<string, Exception>(this.onException);
+      this.GetSdkDevice().onException = this.onException;
       this.GetSdkDevice().Link();
     }
 
@@ -47,11 +47,11 @@ namespace SOLNOTEC.SDK.Platform
       string stepId,
       IDictionary<string, DriverEntityValue?> values)
     {
-      onConsole?.Invoke(string.Format(ab.jt(-653394345), (object) ab.jt(-653397135), (object) GetDevice().Name, (object) action, (object) stepId));
+      onConsole?.Invoke(string.Format(ab.jt(-653394345), ab.jt(-653397135), GetDevice().Name, action, stepId));
       // That one step id short-circuits with null, so neither the base apply nor finalization
       // happens for it.
       if (stepId == ab.jt(-653467410))
-        return (ConfigurationItemErrors) null;
+        return null;
       base.ApplyConfigurationItems(action, stepId, values);
       // The steps run in a fixed order: attributes are retrieved before actions and events are
       // built from them, state is refreshed before RaiseDefinitionChangedEvent, and polling starts
@@ -85,11 +85,11 @@ namespace SOLNOTEC.SDK.Platform
       bool testing = false)
       : base(owner, device.ID)
     {
-      this.Device = (SOLNOTECBaseDevice) device;
+      this.Device = device;
       this.SetDevice(device);
-      this.Base = (CPLLCSDKPlatformExtension) this;
+      this.Base = this;
       this.Entity = this.Base;
-      this.disposeWrapper = new Action(this.DisposeSdkDevice);
+      this.disposeWrapper = this.DisposeSdkDevice;
       this._module = ab.jt(-653397135);
       this.isTesting = testing;
       this.Settings.isTesting = testing;
@@ -134,18 +134,18 @@ namespace SOLNOTEC.SDK.Platform
       // Stored before the establish calls, which reach it through GetSdkDevice.
       // establishAttributes also receives ApplyConfigurationItems as the callback for
       // configuration steps.
-      this.SetSdkDevice(new CPLLCSDKDeviceRelay((CPLLCSDKPlatformExtension) this, this.GetDevice()));
-      this.GetSdkDevice().establishAttributes(new DelegateDataDrivenConfigurationController.ApplyConfigurationItemValuesFunc(this.ApplyConfigurationItems));
+      this.SetSdkDevice(new CPLLCSDKDeviceRelay(this, this.GetDevice()));
+      this.GetSdkDevice().establishAttributes(this.ApplyConfigurationItems);
       this.GetSdkDevice().establishProperties();
     }
 
     private SOLNOTECRelayDevice GetDevice() => this.relayDevice;
 
-    private void SetDevice(SOLNOTECRelayDevice b) => this.relayDevice = b;
+    private void SetDevice(SOLNOTECRelayDevice value) => this.relayDevice = value;
 
     private CPLLCSDKDeviceRelay GetSdkDevice() => this.sdkRelay;
 
-    private void SetSdkDevice(CPLLCSDKDeviceRelay b) => this.sdkRelay = b;
+    private void SetSdkDevice(CPLLCSDKDeviceRelay value) => this.sdkRelay = value;
 
     /// <summary>
     /// The null-conditional turns disposal into a no-op if no SDK device was stored.

@@ -222,7 +222,7 @@ namespace SOLNOTEC.SDK.DaikinOne.Platform
                     }
 
                     // what category is it? MUST be a CategorySpecificDaaikinOneType
-                    if (!((item as DaikinOneThermostat) is DaikinOneThermostat tstat))
+                    if (!(item is DaikinOneThermostat tstat))
                     {
                         return;
                     }
