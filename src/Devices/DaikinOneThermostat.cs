@@ -65,7 +65,7 @@ namespace SOLNOTEC.Devices
 
 		private bool fanRunningValue;
 
-		private int hostStateValue;
+		private int missedCountValue;
 
 		/// <summary>
 		/// Creates the thermostat for a discovered device.
@@ -230,11 +230,11 @@ namespace SOLNOTEC.Devices
 		{
 			get
 			{
-				return hostStateValue;
+				return missedCountValue;
 			}
 			set
 			{
-				hostStateValue = value;
+				missedCountValue = value;
 			}
 		}
 
@@ -357,18 +357,18 @@ namespace SOLNOTEC.Devices
 				{
 					if (ApiVersion == 0)
 					{
-						JObject jObject = ReadObject(string.Empty);
-						if (jObject == null || jObject[@"apiVersion"] == null)
+						JObject record = ReadObject(string.Empty);
+						if (record == null || record[@"apiVersion"] == null)
 						{
 							return false;
 						}
 
-						ApiVersion = (int)ReadDouble(jObject, @"apiVersion", 0d);
-						Type = ReadString(jObject, @"type", Type);
-						Brand = ReadString(jObject, @"brand", Brand);
-						FirmwareVersion = ReadString(jObject, @"fwVersion", string.Empty);
+						ApiVersion = (int)ReadDouble(record, @"apiVersion", 0d);
+						Type = ReadString(record, @"type", Type);
+						Brand = ReadString(record, @"brand", Brand);
+						FirmwareVersion = ReadString(record, @"fwVersion", string.Empty);
 						Manufacturer = string.Equals(Brand, @"Goodman", StringComparison.OrdinalIgnoreCase) ? @"Goodman" : @"Daikin One";
-						Model = ModelName(ReadString(jObject, @"model", string.Empty));
+						Model = ModelName(ReadString(record, @"model", string.Empty));
 
 						if (ApiVersion == 0)
 						{
@@ -376,18 +376,18 @@ namespace SOLNOTEC.Devices
 						}
 					}
 
-					JObject jObject2 = ReadObject(@"thermostat");
-					if (jObject2 == null || IsDealerAssist(jObject2))
+					JObject reading = ReadObject(@"thermostat");
+					if (reading == null || IsDealerAssist(reading))
 					{
 						return false;
 					}
 
 					if (!initialised)
 					{
-						ReadOnce(jObject2);
+						ReadOnce(reading);
 					}
 
-					ApplyReading(jObject2);
+					ApplyReading(reading);
 					return true;
 				}
 			}
@@ -587,15 +587,15 @@ namespace SOLNOTEC.Devices
 
 			if (list.Count == 0)
 			{
-				list.AddRange(new int[3] { 1, 2, 3 });
+				list.AddRange(new int[3] { cModeHeat, cModeCool, cModeAuto });
 			}
 
 			// Always present.
 			modes.Add(@"Off", cModeOff.ToString());
 
-			foreach (int item2 in list.Where((int a) => a >= 0).Distinct().OrderBy((int a) => (a == 4) ? 4 : ((a < 1 || a > 3) ? 5 : a)))
+			foreach (int mode in list.Where((int a) => a >= 0).Distinct().OrderBy((int a) => (a == 4) ? 4 : ((a < 1 || a > 3) ? 5 : a)))
 			{
-				modes[ModeName(item2)] = item2.ToString();
+				modes[ModeName(mode)] = mode.ToString();
 			}
 
 			fanModes.Add(@"Circulate", @"0");
@@ -614,19 +614,19 @@ namespace SOLNOTEC.Devices
 		{
 			switch (mode)
 			{
-			case 0:
+			case cModeOff:
 				return @"Off";
-			case 1:
+			case cModeHeat:
 				return @"Heat";
-			case 2:
+			case cModeCool:
 				return @"Cool";
-			case 3:
+			case cModeAuto:
 				return @"Auto";
-			case 4:
+			case cModeEmergency:
 				return @"Emergency Heat";
-			case 5:
+			case cModeFan:
 				return @"Fan";
-			case 6:
+			case cModeDry:
 				return @"Dry";
 			default:
 				return mode.ToString();
@@ -647,28 +647,28 @@ namespace SOLNOTEC.Devices
 				Name = text;
 			}
 
-			double num = (isCentigrade ? 0.5 : 1.0);
+			double step = (isCentigrade ? 0.5 : 1.0);
 			heat.min = RoundLimit(ReadDouble(data, @"hspMin", 10d), false);
 			heat.max = RoundLimit(ReadDouble(data, @"hspMax", 32d), true);
-			heat.step = num;
+			heat.step = step;
 			cool.min = RoundLimit(ReadDouble(data, @"cspMin", 10d), false);
 			cool.max = RoundLimit(ReadDouble(data, @"cspMax", 32d), true);
-			cool.step = num;
+			cool.step = step;
 			auto.min = Math.Min(heat.min, cool.min);
 			auto.max = Math.Max(heat.max, cool.max);
-			auto.step = num;
+			auto.step = step;
 
 			apiMode = (int)ReadDouble(data, "mode", apiMode);
 			acMode = apiMode.ToString();
-			isOn = apiMode != 0;
+			isOn = apiMode != cModeOff;
 			currentMode = ModeName(apiMode);
 
 			hasCurrentTemp = data[@"tempIndoor"] != null;
 			if (hasCurrentTemp)
 			{
 				// Always sent in Celsius.
-				double num2 = ReadDouble(data, @"tempIndoor", 0d);
-				currentTemp = Math.Round(isCentigrade ? num2 : (num2 * 9d / 5d + 32d), 1);
+				double celsius = ReadDouble(data, @"tempIndoor", 0d);
+				currentTemp = Math.Round(isCentigrade ? celsius : (celsius * 9d / 5d + 32d), 1);
 			}
 
 			if (hasHumidity)
@@ -684,10 +684,10 @@ namespace SOLNOTEC.Devices
 			cool.value = Round(coolApi);
 			switch (apiMode)
 			{
-			case 2:
+			case cModeCool:
 				auto.value = cool.value;
 				break;
-			case 3:
+			case cModeAuto:
 				auto.value = Round((heatApi + coolApi) / 2d);
 				break;
 			default:
@@ -716,20 +716,20 @@ namespace SOLNOTEC.Devices
 			}
 
 			// AUTO sends both setpoints, keeping the cooling setpoint at least the differential above.
-			if (value != 3.ToString())
+			if (value != cModeAuto.ToString())
 			{
 				Command(@"mode=" + value);
 				return;
 			}
 
-			double num = heatApi;
-			double num2 = coolApi;
-			if (num2 < num + delta)
+			double heatValue = heatApi;
+			double coolValue = coolApi;
+			if (coolValue < heatValue + delta)
 			{
-				num2 = num + delta;
+				coolValue = heatValue + delta;
 			}
 
-			Command(@"mode=" + value + @":hspActive=" + Format(num) + @":cspActive=" + Format(num2));
+			Command(@"mode=" + value + @":hspActive=" + Format(heatValue) + @":cspActive=" + Format(coolValue));
 		}
 
 		/// <summary>
@@ -756,31 +756,29 @@ namespace SOLNOTEC.Devices
 		public override void setHeatTemp(double temp)
 		{
 			onConsole?.Invoke($@"{Name} SetHeatTemp {temp}");
-			double num = ToApi(temp);
-			double num2 = coolApi;
-			if (apiMode != 3 || num2 >= num + delta)
+			double heatValue = ToApi(temp);
+			if (apiMode != cModeAuto || coolApi >= heatValue + delta)
 			{
-				Command(@"hspActive=" + Format(num));
+				Command(@"hspActive=" + Format(heatValue));
 				return;
 			}
 
 			// Keeps the cooling setpoint at least the differential above.
-			SetAutoTemps(num, num + delta);
+			SetAutoTemps(heatValue, heatValue + delta);
 		}
 
 		public override void setCoolTemp(double temp)
 		{
 			onConsole?.Invoke($@"{Name} SetCoolTemp {temp}");
-			double num = ToApi(temp);
-			double num2 = heatApi;
-			if (apiMode != 3 || num2 <= num - delta)
+			double coolValue = ToApi(temp);
+			if (apiMode != cModeAuto || heatApi <= coolValue - delta)
 			{
-				Command(@"cspActive=" + Format(num));
+				Command(@"cspActive=" + Format(coolValue));
 				return;
 			}
 
 			// Keeps the heating setpoint at least the differential below.
-			SetAutoTemps(num - delta, num);
+			SetAutoTemps(coolValue - delta, coolValue);
 		}
 
 		public override void setAutoTemp(double temp)
@@ -789,14 +787,14 @@ namespace SOLNOTEC.Devices
 
 			switch (apiMode)
 			{
-			case 2:
+			case cModeCool:
 				setCoolTemp(temp);
 				return;
-			case 3:
+			case cModeAuto:
 			{
-				double num = Math.Max(coolApi - heatApi, delta) / 2d;
-				double num2 = ToApi(temp);
-				SetAutoTemps(num2 - num, num2 + num);
+				double halfSpread = Math.Max(coolApi - heatApi, delta) / 2d;
+				double target = ToApi(temp);
+				SetAutoTemps(target - halfSpread, target + halfSpread);
 				return;
 			}
 			default:

@@ -263,8 +263,8 @@ namespace SOLNOTEC.Devices
                             .Replace("-2", string.Empty)
                             .ToUpperInvariant();
 
-                        var endpoint = service.Port > 0 ? service.Port : cPorts[0];
-                        var url = $"http://{service.Address}:{endpoint}";
+                        var port = service.Port > 0 ? service.Port : cPorts[0];
+                        var url = $"http://{service.Address}:{port}";
 
                         if (GetOrCreateThermostat(serialNumber != string.Empty ? serialNumber : service.Address, url, serialNumber) != null)
                             discoveredAddresses.Add(service.Address);

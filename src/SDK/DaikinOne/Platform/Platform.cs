@@ -138,11 +138,11 @@ namespace SOLNOTEC.SDK.DaikinOne.Platform
 
                 // Refine our understanding of the concept of "showing the APPLY menu"
                 // After the application succeeds once we can return the full selection of settings.
-                int currentAvailableExtraDevice = currentErrors().Count;
+                int errorCount = currentErrors().Count;
                 bool isStepCreationOrUpdation = action == DataDrivenConfigurationController.ApplyConfigurationAction.Create ||
                                             (action == DataDrivenConfigurationController.ApplyConfigurationAction.Update && stepId == "notImplemented");
-                bool canDetermineAvailableExtraDevice = isStepCreationOrUpdation && currentAvailableExtraDevice == 0;
-                if (canDetermineAvailableExtraDevice)
+                bool canDiscover = isStepCreationOrUpdation && errorCount == 0;
+                if (canDiscover)
                 {
                     // extract IP Address from action so we have validation
                     string userIPAddress = form.getString("ipAddresses").Trim();
@@ -173,15 +173,15 @@ namespace SOLNOTEC.SDK.DaikinOne.Platform
             // the configuration editor modal to fail.
             return handleApplyConfigurationItemsReturn();
         }
-        private void runOneQueue(string v1, int polling_sec)
+        private void runOneQueue(string addresses, int polling_sec)
         {
-            onConsole?.Invoke($"{CPLLCSDKDevice.dlrName}.runOneQueue({v1}, {polling_sec})");
+            onConsole?.Invoke($"{CPLLCSDKDevice.dlrName}.runOneQueue({addresses}, {polling_sec})");
             try
             {
                 one.pollingSeconds = polling_sec;
 
                 // Thread punt is required.. halts plugin engine if not here
-                one.Link(parseCommaSeparatedIPs(v1));
+                one.Link(parseCommaSeparatedIPs(addresses));
             }
             catch (Exception ex)
             {
