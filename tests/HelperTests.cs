@@ -68,9 +68,9 @@ public class HelperTests
     [Fact]
     public void StringCopyAndDumpParseAsTheirCommentsSay()
     {
-        Assert.Equal(new TimeSpan(7, 5, 9), SOLNOTECString.toDateTime(" 07:05:09 "));
-        Assert.Null(SOLNOTECString.toDateTime("25:99"));
-        Assert.Null(SOLNOTECString.toDateTime(""));
+        Assert.Equal(new TimeSpan(7, 5, 9), SOLNOTECString.toTimeSpan(" 07:05:09 "));
+        Assert.Null(SOLNOTECString.toTimeSpan("25:99"));
+        Assert.Null(SOLNOTECString.toTimeSpan(""));
         Assert.Equal("AA~", SOLNOTECString.toString(@"A\x41\x7e"));
         Assert.Null(SOLNOTECString.toString(@"A\x4"));
         Assert.Null(SOLNOTECString.toString(@"\xZZ"));

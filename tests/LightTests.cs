@@ -9,7 +9,7 @@ using SOLNOTEC.SDK.Device;
 using SOLNOTEC.SDK.Platform;
 using Xunit;
 
-// Issue 7: lights (native and relay as light), relay lists and interlocked button lists.
+// Lights (native and relay as light), relay lists and interlocked button lists.
 public class LightTests
 {
     class TestLight : SOLNOTECLightDevice

@@ -13,7 +13,7 @@ using SOLNOTEC.SDK.Definitions;
 using SOLNOTEC.SDK.Platform;
 using Xunit;
 
-/// <summary>Issue 4: relay devices (input boolean, outlet, person, switch, zone) through the host stand-in.</summary>
+/// <summary>Relay devices (input boolean, outlet, person, switch, zone) through the host stand-in.</summary>
 public class RelayTests
 {
     class Relay : SOLNOTECRelayDevice

@@ -6,7 +6,7 @@ using SignIn;
 using SOLNOTEC.Support;
 using Xunit;
 
-// Jobs of issue 11: the sign-in classes and AWS signing against the stand-in of stubs/SignIn.
+// The sign-in classes and AWS signing against the stand-in of stubs/SignIn.
 public class SignInTests
 {
     static readonly SignInStandIn standIn = Start();

@@ -22,7 +22,7 @@ public class SignalRTests
         }
     }
 
-    // Job 3: a hub's invocation reaches onInvocation with its arguments and the token; its close message, onClosed;
+    // A hub's invocation reaches onInvocation with its arguments and the token; its close message, onClosed;
     // so does a socket that the server closes after the handshake with no close message.
     [Fact]
     public void InvocationTokenAndClose()

@@ -14,7 +14,7 @@ namespace SOLNOTEC.Support {
 
         private CPLLCP256(BigInteger k) {
             d = k;
-            var q = inv(mul(k, new[] { Gx, Gy, BigInteger.One }));
+            var q = affine(mul(k, new[] { Gx, Gy, BigInteger.One }));
             X(unsigned(q[0]));
             Y(unsigned(q[1]));
         }
@@ -78,7 +78,7 @@ namespace SOLNOTEC.Support {
             BigInteger k, r, s;
             while (true) {
                 k = scalar();
-                var kg = inv(mul(k, new[] { Gx, Gy, BigInteger.One }))[0];
+                var kg = affine(mul(k, new[] { Gx, Gy, BigInteger.One }))[0];
                 r = mod(kg, N);
                 if (r.IsZero) {
                     continue;
@@ -124,7 +124,7 @@ namespace SOLNOTEC.Support {
                     return false;
                 }
 
-                return mod(inv(point)[0], N) == r;
+                return mod(affine(point)[0], N) == r;
             }
             catch {
                 return false;
@@ -201,7 +201,7 @@ namespace SOLNOTEC.Support {
             return ladder[0];
         }
 
-        private static BigInteger[] inv(BigInteger[] point) {
+        private static BigInteger[] affine(BigInteger[] point) {
             var zInverse = inv(point[2], P);
             var z2 = mod(zInverse * zInverse, P);
             return new[] { mod(point[0] * z2, P), mod(point[1] * z2 * zInverse, P) };

@@ -13,7 +13,7 @@ namespace SOLNOTEC.Support
     /// A WebSocket client on ClientWebSocket. Link sets the address (the host setting of SOLNOTECHttp applied when
     /// connecting); Open connects in the background and keeps the link: after a drop it reports onClosed (the server
     /// closed) or onError (a failure), waits and connects again, firing onOpened each time, until Close.
-    /// Close stops the reconnecting and leaves the socket open for a last Send; Close2 then closes the socket.
+    /// Close stops the reconnecting and leaves the socket open for a last Send; CloseSocket then closes the socket.
     /// </summary>
     public class CPLLCWS : IDisposable
     {
@@ -68,7 +68,7 @@ namespace SOLNOTEC.Support
             Task.Run(run);
         }
 
-        /// <summary>Stops reconnecting; the socket stays open until Close2.</summary>
+        /// <summary>Stops reconnecting; the socket stays open until CloseSocket.</summary>
         public void Close()
         {
             onConsole?.Invoke("CPLLCWS.Close");
@@ -76,9 +76,9 @@ namespace SOLNOTEC.Support
         }
 
         /// <summary>Closes the socket (a close frame, then abort) without waiting.</summary>
-        public void Close2()
+        public void CloseSocket()
         {
-            onConsole?.Invoke("CPLLCWS.Close2");
+            onConsole?.Invoke("CPLLCWS.CloseSocket");
             stopped = true;
             ClientWebSocket ws;
             lock (sync)
@@ -95,7 +95,7 @@ namespace SOLNOTEC.Support
 
         public void Dispose()
         {
-            Close2();
+            CloseSocket();
         }
 
         public void Send(string text)

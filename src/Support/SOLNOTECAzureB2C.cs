@@ -156,10 +156,10 @@ namespace SOLNOTEC.Support
             return true;
         }
 
-        private void backOff(SOLNOTECHttp proof)
+        private void backOff(SOLNOTECHttp http)
         {
             onConsole?.Invoke("backOff");
-            int delay = proof != null && proof.Answered && proof.Status == 429 ? 300 : 60;
+            int delay = http != null && http.Answered && http.Status == 429 ? 300 : 60;
             throttleSeconds = throttleSeconds <= 0 ? delay : Math.Min(900, Math.Max(delay, throttleSeconds * 2));
             throttledUntil = elapsedSeconds() + throttleSeconds;
             throttleSet = true;

@@ -19,7 +19,7 @@ namespace SOLNOTEC.Support
         #region Constants
 
         // modulus (the RFC 3526 3072-bit prime) and generator of the secure remote password group
-        private static readonly BigInteger sN_HEX = HexToInt(
+        private static readonly BigInteger sN = HexToInt(
             "FFFFFFFFFFFFFFFFC90FDAA22168C234C4C6628B80DC1CD129024E088A67CC74" +
             "020BBEA63B139B22514A08798E3404DDEF9519B3CD3A431B302B0A6DF25F1437" +
             "4FE1356D6D51C245E485B576625E7EC6F44C42E9A637ED6B0BFF5CB6F406B7ED" +
@@ -36,7 +36,7 @@ namespace SOLNOTEC.Support
         private static readonly BigInteger sG = new BigInteger(2);
 
         // multiplier k = H(N | g)
-        private static readonly BigInteger sK = HexToInt(HexHash(PadHex(sN_HEX) + PadHex(sG)));
+        private static readonly BigInteger sK = HexToInt(HexHash(PadHex(sN) + PadHex(sG)));
 
         #endregion
 
@@ -380,7 +380,7 @@ namespace SOLNOTEC.Support
                 // SRP: send the public ephemeral A, then answer the PASSWORD_VERIFIER challenge
                 // with a signature over the pool, user, secret block and timestamp
                 BigInteger pRandom = RandomBigInt();
-                BigInteger A = BigInteger.ModPow(sG, pRandom, sN_HEX);
+                BigInteger A = BigInteger.ModPow(sG, pRandom, sN);
                 Dictionary<string, string> pParameters = new Dictionary<string, string>
                 {
                     { "USERNAME", mUsername },
@@ -418,7 +418,7 @@ namespace SOLNOTEC.Support
                 BigInteger salt = HexToInt((string)pChallenge["SALT"] ?? String.Empty);
                 string pSecretBlock = (string)pChallenge["SECRET_BLOCK"] ?? String.Empty;
 
-                if (B % sN_HEX == 0)
+                if (B % sN == 0)
                 {
                     Clear("SOLNOTECCognito.Authenticate() invalid SRP_B", pInvokes);
                     return;
@@ -428,7 +428,7 @@ namespace SOLNOTEC.Support
                 string pPoolId = mUserPoolId.Substring(mUserPoolId.IndexOf('_') + 1);
                 BigInteger u = HexToInt(HexHash(PadHex(A) + PadHex(B)));
                 BigInteger x = HexToInt(HexHash(PadHex(salt) + BytesToHex(RawHash(Encoding.UTF8.GetBytes(pPoolId + pId + ":" + mPassword)))));
-                BigInteger S = BigInteger.ModPow(((B - sK * BigInteger.ModPow(sG, x, sN_HEX)) % sN_HEX + sN_HEX) % sN_HEX, pRandom + u * x, sN_HEX);
+                BigInteger S = BigInteger.ModPow(((B - sK * BigInteger.ModPow(sG, x, sN)) % sN + sN) % sN, pRandom + u * x, sN);
                 byte[] pHkdf = Hkdf(HexToBytes(PadHex(S)), HexToBytes(PadHex(u)));
 
                 string pTimestamp = DateTime.UtcNow.ToString("ddd MMM d HH:mm:ss 'UTC' yyyy", CultureInfo.InvariantCulture);
@@ -639,7 +639,7 @@ namespace SOLNOTEC.Support
             byte[] bytes = new byte[128];
             using (RandomNumberGenerator rng = RandomNumberGenerator.Create())
                 rng.GetBytes(bytes);
-            return HexToInt(BytesToHex(bytes)) % sN_HEX;
+            return HexToInt(BytesToHex(bytes)) % sN;
         }
 
         // HKDF extract and expand, returns the first 16 bytes

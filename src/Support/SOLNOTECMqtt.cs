@@ -215,7 +215,7 @@ namespace SOLNOTEC.Support {
                 if (wasReady) {
                     Write(st, new byte[] { 0xE0, 0x00 });
                 }
-                st.ws?.Close2();
+                st.ws?.CloseSocket();
             }
             catch (Exception ex) {
                 onException?.Invoke("Close", ex);
@@ -592,10 +592,10 @@ namespace SOLNOTEC.Support {
             timer?.Dispose();
             st.ws?.Close();
             try {
-                st.ws?.Close2();
+                st.ws?.CloseSocket();
             }
             catch (Exception ex) {
-                onException?.Invoke("Close2", ex);
+                onException?.Invoke("CloseSocket", ex);
             }
 
             try { st.dropped?.Invoke(); }

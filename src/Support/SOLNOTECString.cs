@@ -9,7 +9,7 @@ namespace SOLNOTEC.Support
   public static class SOLNOTECString
   {
     /// <summary>Parse a time such as "HH:MM[:SS]"; null if empty or invalid.</summary>
-    public static TimeSpan? toDateTime(string input)
+    public static TimeSpan? toTimeSpan(string input)
     {
       if (string.IsNullOrWhiteSpace(input)) return null;
       return TimeSpan.TryParse(input.Trim(), CultureInfo.InvariantCulture, out TimeSpan result) ? result : null;
