@@ -459,10 +459,10 @@ namespace SOLNOTEC.Devices
 						return false;
 					}
 
-					JObject jObject = JObject.Parse(text);
-					if (IsDealerAssist(jObject))
+					JObject reply = JObject.Parse(text);
+					if (IsDealerAssist(reply))
 					{
-						driver.onError?.Invoke(Name + @" rejected " + ReadString(jObject, @"reason", @"protected") + @" " + body);
+						driver.onError?.Invoke(Name + @" rejected " + ReadString(reply, @"reason", @"protected") + @" " + body);
 						return false;
 					}
 
@@ -541,14 +541,14 @@ namespace SOLNOTEC.Devices
 		/// </summary>
 		internal double RoundLimit(double value, bool heatEnd)
 		{
-			double num = ((!isCentigrade) ? (value * 9d / 5d + 32d) : (value * 2d));
-			num = ((!heatEnd) ? Math.Ceiling(num - 0.0001) : Math.Floor(num + 0.0001));
+			double scaled = ((!isCentigrade) ? (value * 9d / 5d + 32d) : (value * 2d));
+			scaled = ((!heatEnd) ? Math.Ceiling(scaled - 0.0001) : Math.Floor(scaled + 0.0001));
 			if (!isCentigrade)
 			{
-				return num;
+				return scaled;
 			}
 
-			return num / 2d;
+			return scaled / 2d;
 		}
 
 		/// <summary>
