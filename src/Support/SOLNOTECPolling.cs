@@ -242,7 +242,7 @@ namespace SOLNOTEC.Support {
 
         private int backoffSeconds()
         {
-            onConsole?.Invoke("seconds()");
+            onConsole?.Invoke("backoffSeconds()");
 
             var backoffDisabled = baseSeconds <= 0;
 
@@ -317,7 +317,7 @@ namespace SOLNOTEC.Support {
                     }
                 }
 
-                onConsole?.Invoke("requestTimedoutAsync(" + forced + ")");
+                onConsole?.Invoke("requestTimedout(" + forced + ")");
                 return;
             }
 
@@ -337,7 +337,7 @@ namespace SOLNOTEC.Support {
                 return;
             }
 
-            onConsole?.Invoke("requestTimedoutAsync() queue is full over the next timeout interval.");
+            onConsole?.Invoke("requestTimedout() queue is full over the next timeout interval.");
             Volatile.Write(ref requested, 0);
 
             if (Interlocked.Exchange(ref reported, 0) == 1)
